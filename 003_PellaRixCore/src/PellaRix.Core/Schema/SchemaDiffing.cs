@@ -1,0 +1,16 @@
+using PellaRix.Core.Connections;
+
+namespace PellaRix.Core.Schema;
+
+/// <summary>One step of a script that transforms the source schema into the target.</summary>
+public sealed record ScriptStep(
+    ScriptPhase Phase,
+    string ObjectName,
+    string Sql,
+    bool IsDestructive = false,
+    bool IsBlocking = false,
+    string Warning = "",
+    bool NeedsDelimiter = false)
+{
+    public bool HasWarning => !string.IsNullOrWhiteSpace(Warning);
+}

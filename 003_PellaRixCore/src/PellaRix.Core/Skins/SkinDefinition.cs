@@ -1,0 +1,48 @@
+using System.Collections.Frozen;
+using System.Runtime.InteropServices;
+using PellaRix.Core.Skins;
+
+namespace PellaRix.Core.Skins;
+
+/// <summary>
+/// Skin definition: an identifier, a name and a map token → color. It is
+/// immutable and lightweight; asking for a token the skin does not define
+/// throws.
+/// </summary>
+/// <param name="Id">Persistent identifier (settings, profiles).</param>
+/// <param name="Name">Display name.</param>
+/// <param name="IsDark">Whether the skin is dark.</param>
+/// <param name="Colors">Token → color map.</param>
+public sealed record SkinDefinition(
+	string Id,
+	string Name,
+	bool IsDark,
+	FrozenDictionary<SkinToken, RgbColor> Colors) {
+	/// <summary>Creates a skin by parsing hexadecimal colors from text.</summary>
+	/// <param name="id">Persistent identifier (settings, profiles).</param>
+	/// <param name="name">Display name.</param>
+	/// <param name="isDark">Whether the skin is dark.</param>
+	/// <param name="colors">Token → hexadecimal color.</param>
+	/// <exception cref="ArgumentException">Empty identifier or name, or no colors.</exception>
+	public static SkinDefinition Create(
+		string id,
+		string name,
+		bool isDark,
+		IEnumerable<KeyValuePair<SkinToken, string>> colors) {
+		ArgumentException.ThrowIfNullOrWhiteSpace(id);
+		ArgumentException.ThrowIfNullOrWhiteSpace(name);
+		ArgumentNullException.ThrowIfNull(colors);
+
+		var parsed = ImmutableCollectionsMarshal.AsImmutableArray(colors
+			.Select(pair => new KeyValuePair<SkinToken, RgbColor>(pair.Key, RgbColor.Parse(pair.Value)))
+			.ToArray());
+
+		return new SkinDefinition(id, name, isDark, parsed.ToFrozenDictionary());
+	}
+
+	/// <summary>Color of a token; throws if the skin does not define it.</summary>
+	public RgbColor this[SkinToken token] =>
+		Colors.TryGetValue(token, out var color)
+			? color
+			: throw new InvalidOperationException($"El skin «{Id}» no define el token {token}.");
+}
