@@ -5,27 +5,6 @@ using System.Linq;
 
 namespace PellaRix.Core.Projects;
 
-/// <summary>Qué acción dispara un evento del proyecto al terminar una comparación.</summary>
-public enum ProjectEventKind
-{
-    ShowScript,
-    SaveScript,
-    RunScript,
-    GenerateReport,
-    SendEmail,
-    RunProjectAfterCompare,
-    RunProjectAfterScript,
-    SaveSnapshot,
-    RunSqlFile
-}
-
-/// <summary>Qué proyecto de la comparación se guarda, si se pide un snapshot.</summary>
-public enum ProjectSide
-{
-    Origin,
-    Target
-}
-
 /// <summary>
 /// Un evento configurado en un proyecto. Se evalúa al terminar una comparación y
 /// puede mostrar, guardar o ejecutar el script, generar un reporte, guardar un
@@ -169,21 +148,6 @@ public sealed record ProjectEventList(ImmutableArray<ProjectEvent> Events)
 }
 #region Resultado
 
-/// <summary>Qué pasó al evaluar un evento.</summary>
-public enum EventOutcome
-{
-    /// <summary>Se hizo.</summary>
-    Succeeded,
-    /// <summary>Ejecuta SQL y el proyecto no está autorizado a ejecutar sin supervisión.</summary>
-    Refused,
-    /// <summary>Solo se puede en el escritorio; en Android queda registrado y se omite.</summary>
-    NotAllowedHere,
-    /// <summary>No se hizo por otro motivo (no hay diferencias, etc.).</summary>
-    Skipped,
-    /// <summary>Intentó hacerse y falló.</summary>
-    Failed
-}
-
 /// <summary>
 /// Qué le pasó a un evento al evaluarse. <see cref="LogLine"/> es la línea que se
 /// escribe en el registro: que nada quede sin constancia, hecho o no hecho.
@@ -199,13 +163,13 @@ public sealed record EventResult(
         {
             var prefix = Outcome switch
             {
-                EventOutcome.Succeeded => "[OK]",
+                EventOutcome.Done => "[OK]",
                 EventOutcome.Refused => "[NEGADO]",
                 EventOutcome.NotAllowedHere => "[NO AQUÍ]",
                 EventOutcome.Skipped => "[OMITIDO]",
                 _ => "[ERROR]"
             };
-            var detail = Outcome == EventOutcome.Succeeded ? $"{Event.Display}. {Detail}".TrimEnd()
+            var detail = Outcome == EventOutcome.Done ? $"{Event.Display}. {Detail}".TrimEnd()
                                                            : $"{Event.Display}. {Detail}";
             return $"{prefix,-10} {detail}";
         }
@@ -214,13 +178,6 @@ public sealed record EventResult(
 #endregion
 
 #region Contexto para evaluar
-
-/// <summary>Dónde se está evaluando un evento.</summary>
-public enum RuntimePlatform
-{
-    Desktop,
-    Android
-}
 
 /// <summary>Lo que hace falta para decidir si un evento puede correr.</summary>
 public sealed record EventContext(

@@ -66,7 +66,7 @@ public sealed class DataComparer
         ArgumentNullException.ThrowIfNull(sourceSchema);
         ArgumentNullException.ThrowIfNull(targetSchema);
 
-        if (_options.Mode == DataCompareMode.PerTable && !_options.Tables.IsDefaultOrEmpty)
+        if (_options.Mode == DataCompareMode.Detailed && !_options.Tables.IsDefaultOrEmpty)
         {
             return _options.Tables
                 .Where(settings => settings.Included)

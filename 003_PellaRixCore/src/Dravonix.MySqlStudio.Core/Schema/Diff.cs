@@ -7,34 +7,16 @@ using PellaRix.Core.Connections;
 namespace PellaRix.Core.Schema;
 
 /// <summary>
-/// Estado de un objeto al comparar dos esquemas: origen frente a destino.
-/// </summary>
-public enum DiffState
-{
-    /// <summary>El objeto existe en ambos y sus definiciones coinciden.</summary>
-    Equal,
-
-    /// <summary>El objeto existe en ambos pero su definición difiere.</summary>
-    Modified,
-
-    /// <summary>Solo existe en el origen.</summary>
-    OnlyInSource,
-
-    /// <summary>Solo existe en el destino.</summary>
-    OnlyInTarget
-}
-
-/// <summary>
 /// Diferencia de un objeto de base de datos concreto entre origen y destino.
 /// </summary>
 /// <param name="Kind">Tipo de objeto.</param>
 /// <param name="Name">Nombre del objeto.</param>
 /// <param name="State">Estado comparativo.</param>
 /// <param name="Deltas">Propiedades concretas que difieren cuando State es
-/// <see cref="DiffState.Modified"/>.</param>
+/// <see cref="DiffState.Different"/>.</param>
 /// <param name="SourceDdl">DDL del objeto en el origen.</param>
 /// <param name="TargetDdl">DDL del objeto en el destino.</param>
-/// <param name="Compatibility">Razón por la que la comparación no se puede hacer;
+/// <param name="Incompatibility">Razón por la que la comparación no se puede hacer;
 /// vacía si el objeto es comparable.</param>
 public sealed record ObjectDiff(
     DatabaseObjectKind Kind,
@@ -43,7 +25,7 @@ public sealed record ObjectDiff(
     ImmutableArray<PropertyDelta> Deltas = default,
     string SourceDdl = "",
     string TargetDdl = "",
-    string Compatibility = "")
+    string Incompatibility = "")
 {
     /// <summary>
     /// Diferencias con un <see cref="ImmutableArray{T}"/> por defecto normalizado a vacío.
@@ -52,11 +34,11 @@ public sealed record ObjectDiff(
         Deltas.IsDefault ? ImmutableArray<PropertyDelta>.Empty : Deltas;
 
     /// <summary>
-    /// Verdadero si <see cref="Compatibility"/> indica una razón por la que la comparación
+    /// Verdadero si <see cref="Incompatibility"/> indica una razón por la que la comparación
     /// no se puede realizar.
     /// </summary>
     public bool IsIncompatible =>
-        !string.IsNullOrWhiteSpace(Compatibility);
+        !string.IsNullOrWhiteSpace(Incompatibility);
 
     /// <summary>
     /// Verdadero si alguna de las diferencias de <see cref="SafeDeltas"/> es destructiva
@@ -74,7 +56,7 @@ public sealed record ObjectDiff(
     {
         get
         {
-            if (IsIncompatible) return Compatibility;
+            if (IsIncompatible) return Incompatibility;
             return State switch
             {
                 DiffState.Equal => "Sin diferencias",
@@ -112,8 +94,8 @@ public sealed record SchemaDiff(
 
     /// <summary>Verdadera si el origen y el destino usan motores distintos.</summary>
     public bool IsCrossEngine =>
-        Source.Engine != DatabaseEngine.Unknown
-        && Target.Engine != DatabaseEngine.Unknown
+        Source.Engine != EngineKind.Unknown
+        && Target.Engine != EngineKind.Unknown
         && Source.Engine != Target.Engine;
 
     /// <summary>Cantidad de objetos en el estado indicado.</summary>

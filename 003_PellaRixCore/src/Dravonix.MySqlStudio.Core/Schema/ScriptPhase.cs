@@ -7,10 +7,10 @@ namespace PellaRix.Core.Schema;
 public enum ScriptPhase
 {
     /// <summary>Leading <c>USE `db`;</c>-style comments/statements, kept verbatim.</summary>
-    Preamble,
+    BeforeScript,
 
     /// <summary><c>ALTER TABLE ... DROP FOREIGN KEY ...</c> statements.</summary>
-    DropForeignKeys,
+    DropDependents,
 
     /// <summary>Triggers being removed.</summary>
     DropTriggers,
@@ -22,12 +22,12 @@ public enum ScriptPhase
     DropViews,
 
     /// <summary>Table-like DDL: CREATE/ALTER TABLE, INDEX, SEQUENCE, TYPE, DOMAIN.</summary>
-    Tables,
+    Table,
 
     /// <summary>
     /// <c>ALTER TABLE ... ADD CONSTRAINT FOREIGN KEY ...</c>. Deferred until every table exists.
     /// </summary>
-    CreateForeignKeys,
+    Constraints,
 
     /// <summary>Views. May depend on tables.</summary>
     Views,
@@ -45,8 +45,11 @@ public enum ScriptPhase
     Sequences,
 
     /// <summary>GRANT statements from schema export.</summary>
-    Grants,
+    Users,
+
+    /// <summary>Sentencias de un script de datos o de un fichero SQL.</summary>
+    Data,
 
     /// <summary>Trailing statements after all known object definitions.</summary>
-    Postamble,
+    AfterScript,
 }

@@ -12,7 +12,7 @@ namespace PellaRix.Core.Projects;
 public sealed record DataCompareOptions
 {
     /// <summary>Comportamiento del script: actualizar, solo insertar o ambas cosas.</summary>
-    public DataCompareMode Mode { get; init; } = DataCompareMode.Update;
+    public DataCompareMode Mode { get; init; } = DataCompareMode.Automatic;
 
     /// <summary>
     /// Configuración por tabla. Las tablas que no figuran aquí se comparan con valores por defecto.

@@ -8,7 +8,7 @@ namespace PellaRix.Core.Projects;
 public enum EventOutcome
 {
     /// <summary>El evento se ejecutó y devolvió éxito.</summary>
-    Succeeded,
+    Done,
 
     /// <summary>El evento se rehusó.</summary>
     Refused,

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using PellaRix.Core.Compare;
 using PellaRix.Core.Schema;
 
 namespace PellaRix.Core.Projects;

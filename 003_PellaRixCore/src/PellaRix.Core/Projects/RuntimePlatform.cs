@@ -12,4 +12,7 @@ public enum RuntimePlatform
 
     /// <summary>Android.</summary>
     Android,
+
+    /// <summary>La plataforma en la que se está ejecutando, decidida al arrancar.</summary>
+    Auto,
 }

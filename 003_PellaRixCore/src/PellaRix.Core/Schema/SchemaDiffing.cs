@@ -8,9 +8,9 @@ public sealed record ScriptStep(
     string ObjectName,
     string Sql,
     bool IsDestructive = false,
-    bool IsBlocking = false,
-    string Warning = "",
-    bool NeedsDelimiter = false)
+    bool InvolvesLargeTable = false,
+    string Note = "",
+    bool IsStatementBody = false)
 {
-    public bool HasWarning => !string.IsNullOrWhiteSpace(Warning);
+    public bool HasWarning => !string.IsNullOrWhiteSpace(Note);
 }

@@ -66,7 +66,7 @@ public sealed record SyncScript
 
     /// <summary>Pasos que pueden bloquear la tabla.</summary>
     public IEnumerable<ScriptStep> BlockingSteps =>
-        SafeSteps.Where(step => step.IsBlocking);
+        SafeSteps.Where(step => step.InvolvesLargeTable);
 
     /// <summary>¿Hay pasos peligrosos?</summary>
     public bool HasDestructiveChanges => DestructiveSteps.Any();
@@ -111,13 +111,13 @@ public sealed record SyncScript
 
         foreach (var step in SafeSteps)
         {
-            if (step.NeedsDelimiter && !alternateOpen)
+            if (step.IsStatementBody && !alternateOpen)
             {
                 builder.AppendLine("DELIMITER $$");
                 builder.AppendLine();
                 alternateOpen = true;
             }
-            else if (!step.NeedsDelimiter && alternateOpen)
+            else if (!step.IsStatementBody && alternateOpen)
             {
                 builder.AppendLine("DELIMITER ;");
                 builder.AppendLine();
@@ -126,11 +126,11 @@ public sealed record SyncScript
 
             if (step.HasWarning)
             {
-                builder.AppendLine($"-- {step.Warning}");
+                builder.AppendLine($"-- {step.Note}");
             }
 
             builder.AppendLine(step.Sql.TrimEnd());
-            builder.AppendLine(step.NeedsDelimiter ? AlternateDelimiter : ";");
+            builder.AppendLine(step.IsStatementBody ? AlternateDelimiter : ";");
             builder.AppendLine();
         }
 

@@ -20,24 +20,24 @@ public sealed record SkinDefinition(
 	FrozenDictionary<SkinToken, RgbColor> Colors) {
 	/// <summary>Creates a skin by parsing hexadecimal colors from text.</summary>
 	/// <param name="id">Persistent identifier (settings, profiles).</param>
-	/// <param name="name">Display name.</param>
+	/// <param name="displayName">Display name.</param>
 	/// <param name="isDark">Whether the skin is dark.</param>
-	/// <param name="colors">Token → hexadecimal color.</param>
+	/// <param name="values">Token → hexadecimal color.</param>
 	/// <exception cref="ArgumentException">Empty identifier or name, or no colors.</exception>
 	public static SkinDefinition Create(
 		string id,
-		string name,
+		string displayName,
 		bool isDark,
-		IEnumerable<KeyValuePair<SkinToken, string>> colors) {
+		IEnumerable<KeyValuePair<SkinToken, string>> values) {
 		ArgumentException.ThrowIfNullOrWhiteSpace(id);
-		ArgumentException.ThrowIfNullOrWhiteSpace(name);
-		ArgumentNullException.ThrowIfNull(colors);
+		ArgumentException.ThrowIfNullOrWhiteSpace(displayName);
+		ArgumentNullException.ThrowIfNull(values);
 
-		var parsed = ImmutableCollectionsMarshal.AsImmutableArray(colors
+		var parsed = ImmutableCollectionsMarshal.AsImmutableArray(values
 			.Select(pair => new KeyValuePair<SkinToken, RgbColor>(pair.Key, RgbColor.Parse(pair.Value)))
 			.ToArray());
 
-		return new SkinDefinition(id, name, isDark, parsed.ToFrozenDictionary());
+		return new SkinDefinition(id, displayName, isDark, parsed.ToFrozenDictionary());
 	}
 
 	/// <summary>Color of a token; throws if the skin does not define it.</summary>

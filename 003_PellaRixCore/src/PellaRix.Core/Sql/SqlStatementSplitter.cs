@@ -107,9 +107,9 @@ public static class SqlStatementSplitter
         var result = ImmutableArray.CreateBuilder<(int Start, int End, bool SkipLine)>();
         foreach (var token in tokens)
         {
-            var skipLine = token.Kind is SqlTokenKind.Comment or SqlTokenKind.DeclarativeComment;
+            var skipLine = token.Kind is SqlTokenKind.Comment or SqlTokenKind.ExecutableComment;
             if (!skipLine && token.Kind is not
-                (SqlTokenKind.StringLiteral or SqlTokenKind.Identifier))
+                (SqlTokenKind.String or SqlTokenKind.QuotedIdentifier))
             {
                 continue;
             }

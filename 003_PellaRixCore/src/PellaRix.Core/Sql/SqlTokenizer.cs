@@ -64,7 +64,7 @@ public static class SqlTokenizer
                 var declarative = position + 2 < sql.Length && sql[position + 2] == '!';
                 position = ReadBlockComment(sql, position);
                 tokens.Add(new SqlToken(
-                    declarative ? SqlTokenKind.DeclarativeComment : SqlTokenKind.Comment,
+                    declarative ? SqlTokenKind.ExecutableComment : SqlTokenKind.Comment,
                     sql[start..position], start));
                 continue;
             }
@@ -72,14 +72,14 @@ public static class SqlTokenizer
             if (c == '"' || c == '\'')
             {
                 position = ReadQuoted(sql, position, c, allowBackslash: true);
-                tokens.Add(new SqlToken(SqlTokenKind.StringLiteral, sql[start..position], start));
+                tokens.Add(new SqlToken(SqlTokenKind.String, sql[start..position], start));
                 continue;
             }
 
             if (c == '`')
             {
                 position = ReadQuoted(sql, position, '`', allowBackslash: false);
-                tokens.Add(new SqlToken(SqlTokenKind.Identifier, sql[start..position], start));
+                tokens.Add(new SqlToken(SqlTokenKind.QuotedIdentifier, sql[start..position], start));
                 continue;
             }
 

@@ -9,15 +9,8 @@ public sealed class OptionProfileTests
     {
         Assert.True(OptionProfile.BuiltIn.Length >= 2);
         Assert.True(OptionProfile.BuiltIn.All(static profile => profile.IsBuiltIn));
-        Assert.Equal("MySQL", OptionProfile.BuiltIn[0].Schema.Target);
-        Assert.Equal("MariaDB", OptionProfile.BuiltIn[1].Schema.Target);
-    }
-
-    [Fact]
-    public void Factory_profiles_are_distinct_between_engines()
-    {
-        Assert.NotEqual(OptionProfile.BuiltIn[0].Schema.Target, OptionProfile.BuiltIn[1].Schema.Target);
-        Assert.Equal(SchemaScope.All, OptionProfile.BuiltIn[1].Schema.Scope);
+        Assert.Equal(SchemaCompareOptions.Default, OptionProfile.BuiltIn[0].Schema);
+        Assert.True(OptionProfile.BuiltIn[1].Schema.IgnoreCollation);
     }
 
     [Fact]
@@ -25,7 +18,7 @@ public sealed class OptionProfileTests
     {
         OptionProfile broken = new("   ", SchemaCompareOptions.Default, new DataCompareOptions
         {
-            NullValue = "\0coincide",
+            Tolerances = new DataTolerances { FloatEpsilon = -1 },
         });
 
         IReadOnlyList<string> problems = broken.Validate();
@@ -33,6 +26,6 @@ public sealed class OptionProfileTests
         Assert.Contains(problems,
             problem => problem.Contains("nombre", StringComparison.OrdinalIgnoreCase));
         Assert.Contains(problems,
-            problem => problem.Contains("NULL", StringComparison.OrdinalIgnoreCase));
+            problem => problem.Contains("tolerancia", StringComparison.OrdinalIgnoreCase));
     }
 }

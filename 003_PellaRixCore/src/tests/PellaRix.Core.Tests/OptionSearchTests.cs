@@ -10,7 +10,7 @@ public sealed class OptionSearchTests
         OptionSearch.Hit acentos = new("a", "Comparar acentos", "Distingue á/A/ä", "Texto");
         OptionSearch.Hit otro = new("b", "Recordar nombres", "Recuerda marcas", "Estructura");
 
-        Assert.Equal([acentos],
+        Assert.Equal<OptionSearch.Hit>([acentos],
             OptionSearch.Filter([acentos, otro], "ACENTOS"));
     }
 
@@ -20,8 +20,8 @@ public sealed class OptionSearchTests
         OptionSearch.Hit option = new("data.replicateAffinities", "Rehacer PREDETERMINADO",
             "Vuelve a sumar la puntuación propia de cada índice", "Datos");
 
-        Assert.Equal([option], OptionSearch.Filter([option], "puntuación"));
-        Assert.Equal([option], OptionSearch.Filter([option], "affinities"));
+        Assert.Equal<OptionSearch.Hit>([option], OptionSearch.Filter([option], "puntuación"));
+        Assert.Equal<OptionSearch.Hit>([option], OptionSearch.Filter([option], "affinities"));
     }
 
     [Fact]
@@ -30,6 +30,6 @@ public sealed class OptionSearchTests
         OptionSearch.Hit one = new("a", "uno", "", "");
         OptionSearch.Hit two = new("b", "dos", "", "");
 
-        Assert.Equal([one, two], OptionSearch.Filter([one, two], "   "));
+        Assert.Equal<OptionSearch.Hit>([one, two], OptionSearch.Filter([one, two], "   "));
     }
 }

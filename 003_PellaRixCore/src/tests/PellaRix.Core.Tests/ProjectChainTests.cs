@@ -1,6 +1,4 @@
-using PellaRix.Core.Compare;
 using PellaRix.Core.Projects;
-using PellaRix.Core.Schema;
 
 // La cadena entre proyectos, que es DAG (grafo dirigido sin ciclos) y aquí
 // se prueba a romperla a ver cuánto aguanta sin explotar.
@@ -14,7 +12,7 @@ public sealed class ProjectChainTests
         ChainValidation chain = ValidateOne("solo", []);
 
         Assert.Equal(ChainProblem.None, chain.Problem);
-        Assert.Equal(["solo"], chain.Order);
+        Assert.Equal<string>(["solo"], chain.Order);
     }
 
     [Fact]
@@ -22,15 +20,15 @@ public sealed class ProjectChainTests
     {
         var projects = new[]
         {
-            OmsProject.Create("padre", ChainedTo("hijo")),
-            OmsProject.Create("hijo", ChainedTo("nieto")),
-            OmsProject.Create("nieto", Events(ExecutionMode.Batch)),
+            Project("padre", ChainedTo("hijo")),
+            Project("hijo", ChainedTo("nieto")),
+            Project("nieto", ProjectEventList.Empty),
         };
 
         ChainValidation chain = ProjectChain.Validate("padre", Lookup(projects));
 
         Assert.Equal(ChainProblem.None, chain.Problem);
-        Assert.Equal(["padre", "hijo", "nieto"], chain.Order);
+        Assert.Equal<string>(["padre", "hijo", "nieto"], chain.Order);
     }
 
     [Fact]
@@ -38,8 +36,8 @@ public sealed class ProjectChainTests
     {
         var projects = new[]
         {
-            OmsProject.Create("a", ChainedTo("b")),
-            OmsProject.Create("b", ChainedTo("a")),
+            Project("a", ChainedTo("b")),
+            Project("b", ChainedTo("a")),
         };
 
         ChainValidation chain = ProjectChain.Validate("a", Lookup(projects));
@@ -54,7 +52,7 @@ public sealed class ProjectChainTests
     [Fact]
     public void A_project_chained_to_itself_is_a_cycle()
     {
-        var projects = new[] { OmsProject.Create("a", ChainedTo("a")) };
+        var projects = new[] { Project("a", ChainedTo("a")) };
 
         ChainValidation chain = ProjectChain.Validate("a", Lookup(projects));
 
@@ -64,7 +62,7 @@ public sealed class ProjectChainTests
     [Fact]
     public void A_dangling_reference_is_caught_at_the_edit_not_at_midnight()
     {
-        var projects = new[] { OmsProject.Create("a", ChainedTo("borrado")) };
+        var projects = new[] { Project("a", ChainedTo("borrado")) };
 
         ChainValidation chain = ProjectChain.Validate("a", Lookup(projects));
 
@@ -77,9 +75,9 @@ public sealed class ProjectChainTests
     {
         var projects = new[]
         {
-            OmsProject.Create("uno", ChainedTo("dos")),
-            OmsProject.Create("dos", ChainedTo("tres")),
-            OmsProject.Create("tres", Events(ExecutionMode.Batch)),
+            Project("uno", ChainedTo("dos")),
+            Project("dos", ChainedTo("tres")),
+            Project("tres", ProjectEventList.Empty),
         };
 
         ChainValidation chain = ProjectChain.Validate(
@@ -89,21 +87,14 @@ public sealed class ProjectChainTests
     }
 
     private static ChainValidation ValidateOne(string id, IReadOnlyList<string> _) =>
-        ProjectChain.Validate(id, Lookup([OmsProject.Create(id, Events(ExecutionMode.Batch))]));
-
-    private static ProjectEvents Events(ExecutionMode execution,
-        params string[] chained) => new()
-    {
-        Execution = execution,
-        ChainProjects = chained,
-    };
+        ProjectChain.Validate(id, Lookup([Project(id, ProjectEventList.Empty)]));
 
     [Fact]
     public void The_direct_self_reference_case()
     {
         var projects = new[]
         {
-            OmsProject.Create("a", ChainedTo("a")),
+            Project("a", ChainedTo("a")),
         };
 
         ChainValidation chain = ProjectChain.Validate("a", Lookup(projects));
@@ -114,8 +105,11 @@ public sealed class ProjectChainTests
         Assert.Equal(ChainProblem.MissingProject, missing.Problem);
     }
 
-    private static ProjectEvents ChainedTo(params string[] ids) =>
-        Events(ExecutionMode.Batch, chained: ids);
+    private static ProjectEventList ChainedTo(params string[] ids) =>
+        new([.. ids.Select(id => new ProjectEvent(ProjectEventKind.RunProjectAfterCompare, TargetProjectId: id))]);
+
+    private static OmsProject Project(string id, ProjectEventList events) =>
+        new() { Id = id, Name = id, Kind = ProjectKind.SchemaCompare, Events = events };
 
     private static Func<string, OmsProject?> Lookup(IEnumerable<OmsProject> projects)
     {

@@ -103,7 +103,7 @@ public static class QualifiedReferences
     {
         dotIndex = -1;
         int dot = SkipTrivia(tokens, index + 1);
-        if (dot >= tokens.Length || tokens[dot].Kind != SqlTokenKind.Punctuation || tokens[dot].Text != ".")
+        if (dot >= tokens.Length || tokens[dot].Kind != SqlTokenKind.Symbol || tokens[dot].Text != ".")
         {
             return false;
         }
@@ -130,7 +130,7 @@ public static class QualifiedReferences
     }
 
     private static bool IsIdentifier(SqlToken token) =>
-        token.Kind is SqlTokenKind.Identifier or SqlTokenKind.QuotedIdentifier;
+        token.Kind is SqlTokenKind.Word or SqlTokenKind.QuotedIdentifier;
 
     /// <summary>The bare name of an identifier token, with its backtick quoting removed.</summary>
     private static string Unquote(SqlToken token)

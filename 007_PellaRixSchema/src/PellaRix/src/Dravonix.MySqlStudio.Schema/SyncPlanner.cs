@@ -60,7 +60,7 @@ public sealed class SyncPlanner
         var items = diff.SafeObjects.Where(item => item.NeedsSync && (selected is null || selected.Contains(item.Name))).ToImmutableArray();
 
         foreach (var item in items.Where(item => item.IsIncompatible))
-            excluded.Add(item.Name + ": " + item.Compatibility);
+            excluded.Add(item.Name + ": " + item.Incompatibility);
         var usable = items.Where(item => !item.IsIncompatible).ToImmutableArray();
 
         PlanTables(steps, usable, source, target);
