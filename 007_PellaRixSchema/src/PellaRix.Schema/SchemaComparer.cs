@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using PellaRix.Core.Catalog;
 using PellaRix.Core.Projects;
 using PellaRix.Core.Schema;
 
@@ -58,19 +59,19 @@ public sealed class SchemaComparer
         {
             if (left is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Table, name, DiffState.Extra);
+                yield return new ObjectDiff(DatabaseObjectKind.Table, name, DiffState.OnlyInTarget);
                 continue;
             }
 
             if (right is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Table, name, DiffState.Missing, Incompatibility: IncompatibilityOf(left, target.Server));
+                yield return new ObjectDiff(DatabaseObjectKind.Table, name, DiffState.OnlyInSource, Incompatibility: IncompatibilityOf(left, target.Server));
                 continue;
             }
 
             var deltas = CompareTable(left, right);
             yield return new ObjectDiff(DatabaseObjectKind.Table, name,
-                deltas.IsEmpty ? DiffState.Same : DiffState.Different, deltas, Incompatibility: IncompatibilityOf(left, target.Server));
+                deltas.IsEmpty ? DiffState.Equal : DiffState.Different, deltas, Incompatibility: IncompatibilityOf(left, target.Server));
         }
     }
 
@@ -101,9 +102,9 @@ public sealed class SchemaComparer
         foreach (var (left, right, name) in PairByName(source.SafeColumns, target.SafeColumns, c => c.Name))
         {
             if (left is null)
-                yield return new PropertyDelta(DeltaKind.Extra, "Columna", name, requiresTableRebuild: true);
+                yield return new PropertyDelta(DeltaKind.Removed, "Columna", name, IsDestructive: true);
             else if (right is null)
-                yield return new PropertyDelta(DeltaKind.Missing, "Columna", name);
+                yield return new PropertyDelta(DeltaKind.Added, "Columna", name);
             else
             {
                 if (!string.Equals(left.ColumnType, right.ColumnType, StringComparison.Ordinal))
@@ -151,7 +152,7 @@ public sealed class SchemaComparer
             var match = FindIndex(remaining, index);
             if (match is null)
             {
-                yield return new PropertyDelta(DeltaKind.Missing, "Índice", DescribeIndex(index));
+                yield return new PropertyDelta(DeltaKind.Added, "Índice", DescribeIndex(index));
                 continue;
             }
 
@@ -169,7 +170,7 @@ public sealed class SchemaComparer
         }
 
         foreach (var leftover in remaining)
-            yield return new PropertyDelta(DeltaKind.Extra, "Índice", DescribeIndex(leftover));
+            yield return new PropertyDelta(DeltaKind.Removed, "Índice", DescribeIndex(leftover));
     }
 
     private IndexDef? FindIndex(List<IndexDef> candidates, IndexDef wanted)
@@ -193,7 +194,7 @@ public sealed class SchemaComparer
             var match = FindForeignKey(remaining, key);
             if (match is null)
             {
-                yield return new PropertyDelta(DeltaKind.Missing, "Clave ajena", DescribeForeignKey(key));
+                yield return new PropertyDelta(DeltaKind.Added, "Clave ajena", DescribeForeignKey(key));
                 continue;
             }
 
@@ -206,7 +207,7 @@ public sealed class SchemaComparer
         }
 
         foreach (var leftover in remaining)
-            yield return new PropertyDelta(DeltaKind.Extra, "Clave ajena", DescribeForeignKey(leftover));
+            yield return new PropertyDelta(DeltaKind.Removed, "Clave ajena", DescribeForeignKey(leftover));
     }
 
     private ForeignKeyDef? FindForeignKey(List<ForeignKeyDef> candidates, ForeignKeyDef wanted)
@@ -238,7 +239,7 @@ public sealed class SchemaComparer
 
             if (match is null)
             {
-                yield return new PropertyDelta(DeltaKind.Missing, "Restricción CHECK", DescribeCheck(check));
+                yield return new PropertyDelta(DeltaKind.Added, "Restricción CHECK", DescribeCheck(check));
                 continue;
             }
 
@@ -251,7 +252,7 @@ public sealed class SchemaComparer
         }
 
         foreach (var leftover in remaining)
-            yield return new PropertyDelta(DeltaKind.Extra, "Restricción CHECK", DescribeCheck(leftover));
+            yield return new PropertyDelta(DeltaKind.Removed, "Restricción CHECK", DescribeCheck(leftover));
     }
 
     // --- Vistas ------------------------------------------------------------------------------------------------
@@ -262,13 +263,13 @@ public sealed class SchemaComparer
         {
             if (left is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.View, name, DiffState.Extra);
+                yield return new ObjectDiff(DatabaseObjectKind.View, name, DiffState.OnlyInTarget);
                 continue;
             }
 
             if (right is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.View, name, DiffState.Missing);
+                yield return new ObjectDiff(DatabaseObjectKind.View, name, DiffState.OnlyInSource);
                 continue;
             }
 
@@ -278,7 +279,7 @@ public sealed class SchemaComparer
             AddIfDifferent(deltas, "Vista", name, "definidor", left.Definer, right.Definer);
             AddIfDifferent(deltas, "Vista", name, "seguridad", left.SecurityType, right.SecurityType);
             yield return new ObjectDiff(DatabaseObjectKind.View, name,
-                deltas.Count == 0 ? DiffState.Same : DiffState.Different, deltas.ToImmutable());
+                deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable());
         }
     }
 
@@ -296,12 +297,12 @@ public sealed class SchemaComparer
             {
                 if (plan is null)
                 {
-                    yield return new ObjectDiff(objectKind, name, DiffState.Extra);
+                    yield return new ObjectDiff(objectKind, name, DiffState.OnlyInTarget);
                     continue;
                 }
                 if (replacement is null)
                 {
-                    yield return new ObjectDiff(objectKind, name, DiffState.Missing);
+                    yield return new ObjectDiff(objectKind, name, DiffState.OnlyInSource);
                     continue;
                 }
 
@@ -315,7 +316,7 @@ public sealed class SchemaComparer
                 AddIfDifferent(deltas, category, name, "acceso a datos", plan.DataAccess, replacement.DataAccess);
                 if (plan.IsDeterministic != replacement.IsDeterministic)
                     deltas.Add(new PropertyDelta(DeltaKind.Changed, category, name, "determinista", plan.IsDeterministic ? "sí" : "no", replacement.IsDeterministic ? "sí" : "no"));
-                yield return new ObjectDiff(objectKind, name, deltas.Count == 0 ? DiffState.Same : DiffState.Different, deltas.ToImmutable());
+                yield return new ObjectDiff(objectKind, name, deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable());
             }
         }
     }
@@ -326,12 +327,12 @@ public sealed class SchemaComparer
         {
             if (left is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Trigger, name, DiffState.Extra);
+                yield return new ObjectDiff(DatabaseObjectKind.Trigger, name, DiffState.OnlyInTarget);
                 continue;
             }
             if (right is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Trigger, name, DiffState.Missing);
+                yield return new ObjectDiff(DatabaseObjectKind.Trigger, name, DiffState.OnlyInSource);
                 continue;
             }
 
@@ -342,7 +343,7 @@ public sealed class SchemaComparer
             AddIfDifferent(deltas, "Trigger", name, "cuerpo", left.Statement, right.Statement);
             AddIfDifferent(deltas, "Trigger", name, "definidor", left.Definer, right.Definer);
             yield return new ObjectDiff(DatabaseObjectKind.Trigger, name,
-                deltas.Count == 0 ? DiffState.Same : DiffState.Different, deltas.ToImmutable());
+                deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable());
         }
     }
 
@@ -352,12 +353,12 @@ public sealed class SchemaComparer
         {
             if (left is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Event, name, DiffState.Extra);
+                yield return new ObjectDiff(DatabaseObjectKind.Event, name, DiffState.OnlyInTarget);
                 continue;
             }
             if (right is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Event, name, DiffState.Missing);
+                yield return new ObjectDiff(DatabaseObjectKind.Event, name, DiffState.OnlyInSource);
                 continue;
             }
 
@@ -368,7 +369,7 @@ public sealed class SchemaComparer
             AddIfDifferent(deltas, "Evento", name, "al terminar", left.OnCompletion, right.OnCompletion);
             AddIfDifferent(deltas, "Evento", name, "definidor", left.Definer, right.Definer);
             yield return new ObjectDiff(DatabaseObjectKind.Event, name,
-                deltas.Count == 0 ? DiffState.Same : DiffState.Different, deltas.ToImmutable());
+                deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable());
         }
     }
 
@@ -382,12 +383,12 @@ public sealed class SchemaComparer
 
             if (left is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Sequence, name, DiffState.Extra, Incompatibility: incompatibility);
+                yield return new ObjectDiff(DatabaseObjectKind.Sequence, name, DiffState.OnlyInTarget, Incompatibility: incompatibility);
                 continue;
             }
             if (right is null)
             {
-                yield return new ObjectDiff(DatabaseObjectKind.Sequence, name, DiffState.Missing, Incompatibility: incompatibility);
+                yield return new ObjectDiff(DatabaseObjectKind.Sequence, name, DiffState.OnlyInSource, Incompatibility: incompatibility);
                 continue;
             }
 
@@ -397,7 +398,7 @@ public sealed class SchemaComparer
             if (left.Cycles != right.Cycles)
                 deltas.Add(new PropertyDelta(DeltaKind.Changed, "Secuencia", name, "cíclica", left.Cycles ? "sí" : "no", right.Cycles ? "sí" : "no"));
             yield return new ObjectDiff(DatabaseObjectKind.Sequence, name,
-                deltas.Count == 0 ? DiffState.Same : DiffState.Different, deltas.ToImmutable(), Incompatibility: incompatibility);
+                deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable(), Incompatibility: incompatibility);
         }
     }
 

@@ -22,23 +22,23 @@ public static class UserComparer
 
         foreach (UserDef sourceUser in source.SafeUsers)
         {
-            DatabaseObjectKind kind = sourceUser.IsRole ? DatabaseObjectKind.DatabaseRole : DatabaseObjectKind.DatabaseUser;
+            DatabaseObjectKind kind = sourceUser.IsRole ? DatabaseObjectKind.Role : DatabaseObjectKind.User;
             if (!targetUsers.TryGetValue(sourceUser.Account, out UserDef? targetUser))
             {
-                diffs.Add(new ObjectDiff(kind, sourceUser.Account.Display, DiffState.Missing, default, Describe(sourceUser), string.Empty));
+                diffs.Add(new ObjectDiff(kind, sourceUser.Account.Display, DiffState.OnlyInSource, default, Describe(sourceUser), string.Empty));
                 continue;
             }
 
             ImmutableArray<PropertyDelta> delta = CompareOne(sourceUser, targetUser);
             diffs.Add(new ObjectDiff(kind, sourceUser.Account.Display,
-                delta.IsEmpty ? DiffState.Same : DiffState.Modified, delta, Describe(sourceUser), Describe(targetUser)));
+                delta.IsEmpty ? DiffState.Equal : DiffState.Different, delta, Describe(sourceUser), Describe(targetUser)));
         }
 
         foreach (UserDef targetUser in target.SafeUsers)
         {
             if (source.SafeUsers.Any(user => user.Account == targetUser.Account)) continue;
-            diffs.Add(new ObjectDiff(targetUser.IsRole ? DatabaseObjectKind.DatabaseRole : DatabaseObjectKind.DatabaseUser,
-                targetUser.Account.Display, DiffState.Extra, default, string.Empty, Describe(targetUser)));
+            diffs.Add(new ObjectDiff(targetUser.IsRole ? DatabaseObjectKind.Role : DatabaseObjectKind.User,
+                targetUser.Account.Display, DiffState.OnlyInTarget, default, string.Empty, Describe(targetUser)));
         }
 
         return diffs.ToArray().OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).ToImmutableArray();
@@ -104,7 +104,7 @@ public static class UserComparer
 
     private static string Target(PrivilegeGrant grant) => grant.Scope switch
     {
-        GrantScope.Server => "todo el servidor",
+        GrantScope.Global => "todo el servidor",
         GrantScope.Database => grant.Database + ".*",
         GrantScope.Routine => "rutina " + grant.Database + "." + grant.Object,
         GrantScope.Column => $"{grant.Database}.{grant.Object} ({string.Join(", ", grant.SafeColumns)})",

@@ -41,7 +41,7 @@ public sealed class MariaDbDialect : MySqlDialect
     }
 
     /// <inheritdoc />
-    protected override string GeneratedKeyword(GeneratedKind kind) => kind == GeneratedKind.Persistent ? "PERSISTENT" : "VIRTUAL";
+    protected override string GeneratedKeyword(GeneratedKind kind) => kind == GeneratedKind.Stored ? "PERSISTENT" : "VIRTUAL";
 
     /// <inheritdoc />
     protected override void AppendSystemVersioning(StringBuilder sql, TableDef table)

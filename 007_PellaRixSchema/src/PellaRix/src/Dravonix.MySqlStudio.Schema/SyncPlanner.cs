@@ -98,13 +98,13 @@ public sealed class SyncPlanner
         {
             switch (item.State)
             {
-                case DiffState.Missing:
+                case DiffState.OnlyInSource:
                     var missing = source.Table(item.Name);
                     if (missing is not null)
                         PlanCreateTable(steps, missing);
                     break;
 
-                case DiffState.Extra:
+                case DiffState.OnlyInTarget:
                     PlanDropTable(steps, item.Name, target);
                     break;
 
@@ -156,7 +156,7 @@ public sealed class SyncPlanner
         // Columns that are dropped take their indexes with them.
         var droppedColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var delta in item.SafeDeltas)
-            if (delta is { Category: "Columna", Kind: DeltaKind.Extra })
+            if (delta is { Category: "Columna", Kind: DeltaKind.Removed })
                 droppedColumns.Add(delta.Name);
 
         foreach (var delta in item.SafeDeltas)
@@ -241,7 +241,7 @@ public sealed class SyncPlanner
 
         switch (delta.Kind)
         {
-            case DeltaKind.Missing:
+            case DeltaKind.Added:
                 var created = source.Column(delta.Name);
                 if (created is not null)
                     steps.Add(new ScriptStep(ScriptPhase.Table, target.Name,
@@ -249,14 +249,14 @@ public sealed class SyncPlanner
                         InvolvesLargeTable: large, Note: warn));
                 break;
 
-            case DeltaKind.Extra:
+            case DeltaKind.Removed:
                 steps.Add(new ScriptStep(ScriptPhase.Table, target.Name,
                     _dialect.DropColumn(target.Name, delta.Name),
                     IsDestructive: true, InvolvesLargeTable: large,
                     Note: $"Se borra la columna «{delta.Name}» de «{target.Name}» y sus datos."));
                 break;
 
-            case DeltaKind.Different:
+            case DeltaKind.Changed:
                 var changed = source.Column(delta.Name);
                 // A column already being modified in this table is not modified twice.
                 if (changed is not null &&
@@ -277,13 +277,13 @@ public sealed class SyncPlanner
     {
         switch (delta.Kind)
         {
-            case DeltaKind.Missing:
+            case DeltaKind.Added:
                 var created = FindIndexByDisplay(source, delta.Name);
                 if (created is not null)
                     steps.Add(new ScriptStep(ScriptPhase.Table, target.Name, _dialect.AddIndex(target.Name, created)));
                 break;
 
-            case DeltaKind.Extra:
+            case DeltaKind.Removed:
                 // Dropping a column drops its indexes along with it
                 var extra = FindIndexByDisplay(target, delta.Name);
                 if (extra is not null && !GoesAwayWithItsColumns(extra, droppedColumns))
@@ -294,7 +294,7 @@ public sealed class SyncPlanner
                 }
                 break;
 
-            case DeltaKind.Different:
+            case DeltaKind.Changed:
                 var sourceIndex = FindIndexByDisplay(source, delta.Name);
                 if (sourceIndex is not null)
                 {
@@ -313,21 +313,21 @@ public sealed class SyncPlanner
     {
         switch (delta.Kind)
         {
-            case DeltaKind.Missing:
+            case DeltaKind.Added:
                 var created = FindForeignKeyByDisplay(source, delta.Name);
                 if (created is not null)
                     steps.Add(new ScriptStep(ScriptPhase.Constraints, target.Name,
                         _dialect.AddForeignKey(target.Name, NamedKey(created, target.Name))));
                 break;
 
-            case DeltaKind.Extra:
+            case DeltaKind.Removed:
                 var extra = FindForeignKeyByDisplay(target, delta.Name);
                 if (extra is not null)
                     steps.Add(new ScriptStep(ScriptPhase.DropDependents, target.Name,
                         _dialect.DropForeignKey(target.Name, extra.Name)));
                 break;
 
-            case DeltaKind.Different:
+            case DeltaKind.Changed:
                 var sourceKey = FindForeignKeyByDisplay(source, delta.Name);
                 if (sourceKey is not null)
                 {
@@ -362,12 +362,12 @@ public sealed class SyncPlanner
 
             switch (item.State)
             {
-                case DiffState.Missing:
+                case DiffState.OnlyInSource:
                     if (inSource is not null)
                         PlanCreateUser(steps, inSource);
                     break;
 
-                case DiffState.Extra:
+                case DiffState.OnlyInTarget:
                     if (inTarget is not null)
                         steps.Add(new ScriptStep(ScriptPhase.Users, item.Name, _dialect.DropUser(inTarget),
                             IsDestructive: true, Note: "Borra la cuenta " + item.Name + " del destino. " +
@@ -465,7 +465,7 @@ public sealed class SyncPlanner
 
         foreach (var item in items.Where(i => i.Kind == DatabaseObjectKind.View))
         {
-            if (item.State == DiffState.Extra)
+            if (item.State == DiffState.OnlyInTarget)
             {
                 steps.Add(new ScriptStep(ScriptPhase.DropViews, item.Name, _dialect.DropView(item.Name),
                     IsDestructive: true, Note: "Se borra la vista «" + item.Name + "»."));
@@ -522,7 +522,7 @@ public sealed class SyncPlanner
         {
             var kind = RoutineKindOf(item);
 
-            if (item.State == DiffState.Extra)
+            if (item.State == DiffState.OnlyInTarget)
             {
                 var routine = target.SafeRoutines.FirstOrDefault(routine => routine.Kind == kind && string.Equals(routine.Name, item.Name, StringComparison.OrdinalIgnoreCase));
                 if (routine is not null)
@@ -546,7 +546,7 @@ public sealed class SyncPlanner
     {
         foreach (var item in items.Where(i => i.Kind == DatabaseObjectKind.Trigger))
         {
-            if (item.State == DiffState.Extra)
+            if (item.State == DiffState.OnlyInTarget)
             {
                 steps.Add(new ScriptStep(ScriptPhase.DropTriggers, item.Name, _dialect.DropTrigger(item.Name),
                     IsDestructive: true, Note: "Se borra el trigger «" + item.Name + "»."));
@@ -567,7 +567,7 @@ public sealed class SyncPlanner
     {
         foreach (var item in items.Where(i => i.Kind == DatabaseObjectKind.Event))
         {
-            if (item.State == DiffState.Extra)
+            if (item.State == DiffState.OnlyInTarget)
             {
                 steps.Add(new ScriptStep(ScriptPhase.Events, item.Name, _dialect.DropEvent(item.Name),
                     IsDestructive: true, Note: "Se borra el evento «" + item.Name + "»."));
@@ -594,7 +594,7 @@ public sealed class SyncPlanner
                 continue;
             }
 
-            if (item.State == DiffState.Extra)
+            if (item.State == DiffState.OnlyInTarget)
             {
                 steps.Add(new ScriptStep(ScriptPhase.Sequences, item.Name, _dialect.DropSequence(item.Name),
                     IsDestructive: true, Note: "Se borra la secuencia «" + item.Name + "»."));
