@@ -125,14 +125,14 @@ public sealed class DataScriptWriter : IAsyncDisposable
 
         switch (difference.State)
         {
-            case RowState.SourceOnly:
+            case RowState.OnlyInSource:
                 if (sourceRow is not null)
                 {
                     await WriteInsertAsync(sourceRow, columns, cancellationToken).ConfigureAwait(false);
                 }
                 break;
 
-            case RowState.TargetOnly:
+            case RowState.OnlyInTarget:
                 if (targetRow is not null)
                 {
                     await WriteDeleteAsync(targetRow, columns, keyColumns, cancellationToken).ConfigureAwait(false);
