@@ -12,8 +12,8 @@ public sealed class DataComparerTests
 {
     private static readonly string[] Tables =
     [
-        "CREATE TABLE clientes (id INT PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), alta DATETIME)",
-        "CREATE TABLE clientes_texto (id VARCHAR(10) PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), alta DATETIME)",
+        "CREATE TABLE clientes (id INT PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), actualizado DATETIME)",
+        "CREATE TABLE clientes_texto (id VARCHAR(10) PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), actualizado DATETIME)",
         "CREATE TABLE sin_llave (a INT, b INT)",
     ];
 
@@ -87,7 +87,7 @@ public sealed class DataComparerTests
     {
         await using var server = new TestServer();
         var (source, target) = await CreateAsync(server);
-        await server.ExecuteAsync(target, "UPDATE clientes SET alta = '2030-01-01' WHERE id = 1");
+        await server.ExecuteAsync(target, "UPDATE clientes SET actualizado = '2030-01-01' WHERE id = 1");
         var options = DataCompareOptions.Default with
         {
             ExcludedColumnClasses = ColumnClasses.Timestamps,
