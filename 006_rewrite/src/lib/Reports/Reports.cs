@@ -5,14 +5,6 @@ using PellaRix.Core.Schema;
 
 namespace PellaRix.Reports;
 
-public enum ReportDetail
-{
-    Summary = 1,
-    List = 2,
-    ListWithDetail = 3,
-    Full = 4
-}
-
 public static class SchemaViewReport
 {
     public static async Task WriteAsync(

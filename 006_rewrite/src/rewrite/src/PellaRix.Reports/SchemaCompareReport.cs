@@ -115,8 +115,8 @@ public static class SchemaCompareReport
             HtmlReport.Number(diff.SafeObjects.Length), null, cancellationToken).ConfigureAwait(false);
         foreach (var state in new[]
         {
-            DiffState.Different, DiffState.SourceOnly,
-            DiffState.TargetOnly, DiffState.Equal,
+            DiffState.Different, DiffState.OnlyInSource,
+            DiffState.OnlyInTarget, DiffState.Equal,
         })
         {
             await HtmlReport.WriteCountCardAsync(writer, DiffStateNames.Display(state),
@@ -147,8 +147,8 @@ public static class SchemaCompareReport
                   <td>{HtmlReport.Escape(DatabaseObjectKindNames.Plural(kind))}</td>
                   <td class="num">{ofKind.Length}</td>
                   <td class="num estado-diferente">{Count(DiffState.Different)}</td>
-                  <td class="num estado-origen">{Count(DiffState.SourceOnly)}</td>
-                  <td class="num estado-destino">{Count(DiffState.TargetOnly)}</td>
+                  <td class="num estado-origen">{Count(DiffState.OnlyInSource)}</td>
+                  <td class="num estado-destino">{Count(DiffState.OnlyInTarget)}</td>
                   <td class="num estado-igual">{Count(DiffState.Equal)}</td>
                 </tr>
                 """.ReplaceLineEndings("\n").AsMemory(), cancellationToken).ConfigureAwait(false);
