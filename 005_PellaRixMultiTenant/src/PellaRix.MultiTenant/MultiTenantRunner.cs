@@ -132,9 +132,9 @@ public sealed class MultiTenantRunner
             return new TenantResult(
                 target,
                 diff.HasDifferences ? TenantState.Behind : TenantState.UpToDate,
-                diff.CountOf(DiffState.Added),
-                diff.CountOf(DiffState.Modified),
-                diff.CountOf(DiffState.Removed),
+                diff.CountOf(DiffState.Different),
+                diff.CountOf(DiffState.OnlyInSource),
+                diff.CountOf(DiffState.OnlyInTarget),
                 diff.CountOf(DiffState.Equal),
                 string.Empty,
                 DateTime.UtcNow,
