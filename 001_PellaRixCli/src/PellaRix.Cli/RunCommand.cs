@@ -269,24 +269,24 @@ internal static class RunCommand
     }
 
     private static ProjectRunOptions BuildOptions(ParseResult parseResult, bool isTemplate) => new(
-        DeployWhenNoEvents: parseResult.GetValue(s_deploy),
+        Deploy: parseResult.GetValue(s_deploy),
         Confirmed: parseResult.GetValue(s_yes),
         AllowProduction: parseResult.GetValue(s_allowProduction),
         true,
         Platform: default,
-        SourceOverride: new ConnectionOverride(
+        Source: new ConnectionOverride(
             parseResult.GetValue(s_sourceServer),
             parseResult.GetValue(s_sourcePort),
             parseResult.GetValue(s_sourceUser),
             parseResult.GetValue(s_sourcePassword),
             parseResult.GetValue(s_sourceDatabase)),
-        TargetOverride: new ConnectionOverride(
+        Target: new ConnectionOverride(
             parseResult.GetValue(s_targetServer),
             parseResult.GetValue(s_targetPort),
             parseResult.GetValue(s_targetUser),
             parseResult.GetValue(s_targetPassword),
             parseResult.GetValue(s_targetDatabase)),
-        AllowConnectionOverride: isTemplate);
+        IsTemplate: isTemplate);
 
     private static void WriteResult(ProjectRunResult result, bool quiet)
     {

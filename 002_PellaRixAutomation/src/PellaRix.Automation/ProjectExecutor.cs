@@ -74,6 +74,11 @@ public sealed partial class ProjectExecutor
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(project);
+
+        // Auto se resuelve aquí, antes de que nada lo lea: la plataforma en la que de verdad se corre.
+        options = (options ?? ProjectRunOptions.Default) is { Platform: RuntimePlatform.Auto } auto
+            ? auto with { Platform = OperatingSystem.IsAndroid() ? RuntimePlatform.Android : RuntimePlatform.Desktop }
+            : options;
         return RunCoreAsync(project, projectPath, options ?? ProjectRunOptions.Default, 1, cancellationToken);
     }
 
@@ -138,7 +143,7 @@ public sealed partial class ProjectExecutor
         var diff = comparer.Compare(source.Schema, target.Schema);
 
         var planner = new SyncPlanner(ScriptDialect.For(target.Server, schemaOptions), schemaOptions);
-        var script = planner.Plan(diff, source.Schema, target.Schema, customScripts: project.Scripts, databaseMappings: project.DatabaseMappings);
+        var script = planner.Plan(diff, source.Schema, target.Schema, scripts: project.Scripts, mappings: project.DatabaseMappings);
 
         var context = new ExecutionContext(project, projectPath, options, depth, source, target, diff, Data: null, script);
         var events = await RunEventsAsync(context, warnings, files, cancellationToken).ConfigureAwait(false);
@@ -262,15 +267,15 @@ public sealed partial class ProjectExecutor
     {
         return projectEvent.Kind switch
         {
-            ProjectEventKind.ShowScriptOnScreen => new EventResult(projectEvent, EventOutcome.Done, context.Options.Platform == RuntimePlatform.Desktop ? "El script queda disponible para mostrarlo." : "El script queda disponible para compartirlo."),
-            ProjectEventKind.SaveScriptToFile => await SaveScriptAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
-            ProjectEventKind.RunScriptOnTarget => await RunScriptAsync(projectEvent, context, cancellationToken).ConfigureAwait(false),
+            ProjectEventKind.ShowScript => new EventResult(projectEvent, EventOutcome.Done, context.Options.Platform == RuntimePlatform.Desktop ? "El script queda disponible para mostrarlo." : "El script queda disponible para compartirlo."),
+            ProjectEventKind.SaveScript => await SaveScriptAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
+            ProjectEventKind.RunScript => await RunScriptAsync(projectEvent, context, cancellationToken).ConfigureAwait(false),
             ProjectEventKind.GenerateReport => await GenerateReportAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
             ProjectEventKind.SendEmail => await SendEmailAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
             ProjectEventKind.SaveSnapshot => SaveSnapshot(projectEvent, context, files),
             ProjectEventKind.RunSqlFile => await RunSqlFileAsync(projectEvent, context, cancellationToken).ConfigureAwait(false),
-            ProjectEventKind.ChainProject or ProjectEventKind.ChainTemplate => await RunChainedProjectAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
-            ProjectEventKind.CloseCompareTab => new EventResult(projectEvent, EventOutcome.Done, context.Options.Platform == RuntimePlatform.Desktop ? "La pestaña del proyecto se cerrará al terminar." : "Sin pestañas que cerrar en esta plataforma."),
+            ProjectEventKind.RunProjectAfterCompare or ProjectEventKind.RunProjectAfterScript => await RunChainedProjectAsync(projectEvent, context, files, cancellationToken).ConfigureAwait(false),
+            ProjectEventKind.CloseTab => new EventResult(projectEvent, EventOutcome.Done, context.Options.Platform == RuntimePlatform.Desktop ? "La pestaña del proyecto se cerrará al terminar." : "Sin pestañas que cerrar en esta plataforma."),
             ProjectEventKind.CloseApplication => new EventResult(projectEvent, EventOutcome.Done, context.Options.Platform == RuntimePlatform.Desktop ? "La aplicación se cerrará al terminar." : "Sin aplicación que cerrar en esta plataforma."),
             _ => new EventResult(projectEvent, EventOutcome.Failed, "Este evento todavía no se ejecuta.")
         };
@@ -299,7 +304,7 @@ public sealed partial class ProjectExecutor
         }
 
         await using var writer = CreateFile(path);
-        await writer.WriteAsync(context.Script.ToSql(withComments: true).AsMemory(), cancellationToken).ConfigureAwait(false);
+        await writer.WriteAsync(context.Script.ToSql(includeHeader: true).AsMemory(), cancellationToken).ConfigureAwait(false);
 
         files.Add(path);
         return new EventResult(projectEvent, EventOutcome.Done, path);
@@ -334,13 +339,13 @@ public sealed partial class ProjectExecutor
     private async Task<EventResult> GenerateReportAsync(ProjectEvent projectEvent, ExecutionContext context, List<string> files, CancellationToken cancellationToken)
     {
         var path = ResolveOutput(context.Project, context.ProjectPath, context.Options, projectEvent.Path, OutputKind.Report);
-        var reportOptions = new ReportOptions(DetailLevel: ReportOptions.DetailFrom(projectEvent.ReportDetail));
+        var reportOptions = new ReportOptions(Detail: ReportOptions.DetailFrom(projectEvent.ReportDetail));
 
         var saved = await ReportFile.WriteAsync(path, writer => context switch
         {
             { Diff: { } diff } => SchemaCompareReport.WriteAsync(diff, writer, reportOptions, cancellationToken),
             { Data: { } data } => DataCompareReport.WriteAsync(data, writer, context.Source.Schema.Name, context.Target.Schema.Name, reportOptions, cancellationToken),
-            _ => SchemaViewReport.WriteAsync(context.Source.Schema, writer, reportTitle: null, reportOptions, cancellationToken)
+            _ => SchemaViewReport.WriteAsync(context.Source.Schema, writer, selectedObject: null, reportOptions, cancellationToken)
         }, cancellationToken).ConfigureAwait(false);
 
         files.Add(saved);
@@ -390,7 +395,7 @@ public sealed partial class ProjectExecutor
         var sql = await File.ReadAllTextAsync(path, cancellationToken).ConfigureAwait(false);
         var statements = SqlStatementSplitter.Split(sql)
             .Where(statement => !statement.IsEmpty)
-            .Select(statement => new ScriptStep(ScriptPhase.Data, Path.GetFileName(path), statement.Text, IsDestructive: false, UsesCloud: false, CloudMessage: "", SidecarCommand: statement.Text.Contains(';', StringComparison.Ordinal)))
+            .Select(statement => new ScriptStep(ScriptPhase.Data, Path.GetFileName(path), statement.Text, IsDestructive: false, IsStatementBody: statement.Text.Contains(';', StringComparison.Ordinal)))
             .ToImmutableArray();
 
         if (statements.Length == 0)
@@ -480,7 +485,7 @@ public sealed partial class ProjectExecutor
         var sql = await File.ReadAllTextAsync(scriptPath, cancellationToken).ConfigureAwait(false);
         var statements = SqlStatementSplitter.Split(sql)
             .Where(statement => !statement.IsEmpty)
-            .Select(statement => new ScriptStep(ScriptPhase.Data, "datos", statement.Text, IsDestructive: false, UsesCloud: false, CloudMessage: ""))
+            .Select(statement => new ScriptStep(ScriptPhase.Data, "datos", statement.Text, IsDestructive: false))
             .ToImmutableArray();
 
         if (statements.Length == 0)
@@ -572,7 +577,7 @@ public sealed partial class ProjectExecutor
         var defaultFolder = kind switch
         {
             OutputKind.Snapshot => _snapshots.Folder,
-            OutputKind.DataScript => Path.Combine(_paths.DataFolder, "temp"),
+            OutputKind.Temp => Path.Combine(_paths.DataFolder, "temp"),
             OutputKind.Report => Path.Combine(_paths.DataFolder, "reportes"),
             _ => Path.Combine(_paths.DataFolder, "scripts")
         };
@@ -615,7 +620,7 @@ public sealed partial class ProjectExecutor
 
         if (context.Diff is { } diff)
         {
-            body.AppendLine($"Diferentes: {diff.CountOf(DiffState.Different)}, solo en origen: {diff.CountOf(DiffState.MissingInTarget)}, solo en destino: {diff.CountOf(DiffState.MissingInSource)}, iguales: {diff.CountOf(DiffState.Same)}.");
+            body.AppendLine($"Diferentes: {diff.CountOf(DiffState.Different)}, solo en origen: {diff.CountOf(DiffState.OnlyInSource)}, solo en destino: {diff.CountOf(DiffState.OnlyInTarget)}, iguales: {diff.CountOf(DiffState.Equal)}.");
         }
         else if (context.Data is { } data)
         {
@@ -666,7 +671,7 @@ public sealed partial class ProjectExecutor
             log.AppendLine($"[AVISO]    {warning}");
         }
 
-        return new ProjectRunResult(project, 2, Diff: null, Data: null, Script: null, ImmutableArray<EventResult>.Empty, files.ToImmutableArray(), warnings.ToImmutableArray(), error, log.ToString(), clock.Elapsed);
+        return new ProjectRunResult(project, 2, SchemaDiff: null, DataResult: null, Script: null, ImmutableArray<EventResult>.Empty, files.ToImmutableArray(), warnings.ToImmutableArray(), error, log.ToString(), clock.Elapsed);
     }
 
     private static string BuildLog(OmsProject project, ExecutionContext context, ImmutableArray<EventResult> events, List<string> warnings, List<string> files, string deployError, TimeSpan elapsed)
@@ -676,7 +681,7 @@ public sealed partial class ProjectExecutor
         if (context.Diff is { } diff)
         {
             log.AppendLine();
-            log.AppendLine($"Esquema: {diff.CountOf(DiffState.Different)} diferentes, {diff.CountOf(DiffState.MissingInTarget)} solo en origen, {diff.CountOf(DiffState.MissingInSource)} solo en destino, {diff.CountOf(DiffState.Same)} iguales.");
+            log.AppendLine($"Esquema: {diff.CountOf(DiffState.Different)} diferentes, {diff.CountOf(DiffState.OnlyInSource)} solo en origen, {diff.CountOf(DiffState.OnlyInTarget)} solo en destino, {diff.CountOf(DiffState.Equal)} iguales.");
         }
 
         if (context.Data is { } data)
