@@ -17,7 +17,7 @@ public static class ConnectionDiagnostics
         ArgumentNullException.ThrowIfNull(profile);
 
         var failure = Classify(exception);
-        var where = $"{profile.Display}";
+        var where = profile.Display;
         var message = failure switch
         {
             ConnectionFailure.HostNotFound => $"No se encuentra la máquina «{profile.Host}».",
