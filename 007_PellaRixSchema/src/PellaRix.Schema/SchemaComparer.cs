@@ -48,7 +48,14 @@ public sealed class SchemaComparer
         if (!_options.IgnoreGrants)
             diffs.AddRange(UserComparer.Compare(normalizedSource, normalizedTarget));
 
-        return new SchemaDiff(source.Name, target.Name, source.Server, target.Server, diffs.ToImmutable());
+        // Cada objeto lleva su DDL de cada lado, con el dialecto de su servidor; las cuentas no tienen forma DDL.
+        var sourceDialect = ScriptDialect.For(source.Server, _options);
+        var targetDialect = ScriptDialect.For(target.Server, _options);
+        return new SchemaDiff(source.Name, target.Name, source.Server, target.Server, diffs.Select(diff => diff with
+        {
+            SourceDdl = SchemaDdl.For(source, diff.Kind, diff.Name, sourceDialect),
+            TargetDdl = SchemaDdl.For(target, diff.Kind, diff.Name, targetDialect),
+        }).ToImmutableArray());
     }
 
     // --- Tablas ------------------------------------------------------------------------------------------------

@@ -92,7 +92,7 @@ public sealed class CliTests
         Assert.Contains("La aplicación se cerrará al terminar.", lines[9]);
         string folder = Path.Combine(home.DataFolder, "proyectos");
         Assert.Contains("CREATE TABLE `pedidos`", File.ReadAllText(Path.Combine(folder, "eventos.sql")));
-        Assert.Contains("pedidos", File.ReadAllText(Path.Combine(folder, "eventos.html")));
+        Assert.Contains("Definiciones de pedidos", File.ReadAllText(Path.Combine(folder, "eventos.html")));
         Assert.DoesNotContain("pedidos", File.ReadAllText(Path.Combine(folder, "destino.snapshot.json")));
         Assert.Contains("pedidos", File.ReadAllText(Path.Combine(folder, "encadenado.snapshot.json")));
         var mail = MimeKit.MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(await smtp.Received.WaitAsync(TimeSpan.FromSeconds(10)))));

@@ -68,6 +68,19 @@ public sealed class SchemaComparerTests
     }
 
     [Fact]
+    public void Each_object_carries_its_definition_from_each_side()
+    {
+        SchemaDiff diff = Compare(SchemaCompareOptions.Default);
+
+        var clientes = Find(diff, DatabaseObjectKind.Table, "clientes");
+        Assert.Contains("`alta` date", clientes.SourceDdl);
+        Assert.Contains("`baja` date", clientes.TargetDdl);
+        var soloOrigen = Find(diff, DatabaseObjectKind.Table, "solo_origen");
+        Assert.StartsWith("CREATE TABLE `solo_origen`", soloOrigen.SourceDdl);
+        Assert.Equal(string.Empty, soloOrigen.TargetDdl);
+    }
+
+    [Fact]
     public void Widening_a_column_is_not_destructive()
     {
         var wider = Target with { Tables = [.. Target.SafeTables.Select(t => t.Name == "clientes" ? t with { Columns = [Column("id", 1), Column("nombre", 2, "varchar(20)")] } : t)] };
