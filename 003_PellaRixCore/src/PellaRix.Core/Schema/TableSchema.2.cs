@@ -25,12 +25,12 @@ public sealed record IndexDef(
 
     /// <summary>
     /// Name-independent fingerprint for drift comparison: uniqueness, index type and
-    /// the ordered column list with prefix lengths and directions.
+    /// the ordered column list (an expression for a functional part) with prefix lengths and directions.
     /// </summary>
     public string Signature =>
         (IsUnique ? "U" : "N") + ":" + IndexType + ":" +
         string.Join(",", SafeColumns.OrderBy(column => column.Ordinal)
-            .Select(column => column.Name + (column.PrefixLength is { } prefix ? $"({prefix})" : "") +
+            .Select(column => (column.Name ?? "(" + column.Expression + ")") + (column.PrefixLength is { } prefix ? $"({prefix})" : "") +
                               (column.Descending ? " DESC" : "")));
 }
 

@@ -10,7 +10,7 @@ public sealed class SchemaComparerTests
     private static readonly SchemaModel Source = Model("ventas", MariaDb,
         Table("clientes", Column("nombre", 2, "varchar(50)"), Column("alta", 3, "date")) with
         {
-            Indexes = [Primary("id"), Index("ix_nombre", "nombre")],
+            Indexes = [Primary("id"), Index("ix_nombre", "nombre"), new IndexDef("ix_mayus", Columns: [new IndexColumn(null, 1, Expression: "upper(`nombre`)")])],
             Checks = [new CheckDef("ck_nombre", "`nombre` <> ''")],
         },
         Table("pedidos", Column("cliente", 2)) with { ForeignKeys = [Key("fk_cliente", "cliente", "clientes")] },
@@ -27,6 +27,7 @@ public sealed class SchemaComparerTests
     private static readonly SchemaModel Target = Model("ventas", MariaDb,
         Table("clientes", Column("nombre", 2, "varchar(100)"), Column("baja", 3, "date", nullable: true)) with
         {
+            Indexes = [Primary("id"), new IndexDef("ix_mayus", Columns: [new IndexColumn(null, 1, Expression: "lower(`nombre`)")])],
             Checks = [new CheckDef("ck_nombre", "`nombre` <> 'x'")],
         },
         Table("pedidos", Column("cliente", 2)),
@@ -56,6 +57,7 @@ public sealed class SchemaComparerTests
         Assert.Contains(clientes, d => d is { Category: "Columna", Name: "baja", Kind: DeltaKind.Removed, IsDestructive: true });
         Assert.Contains(clientes, d => d is { Category: "Columna", Name: "nombre", Property: "tipo", IsDestructive: true });
         Assert.Contains(clientes, d => d is { Category: "Índice", Name: "ix_nombre", Kind: DeltaKind.Added });
+        Assert.Contains(clientes, d => d is { Category: "Índice", Name: "ix_mayus", Kind: DeltaKind.Changed });
         Assert.Contains(clientes, d => d is { Category: "Restricción CHECK", Kind: DeltaKind.Changed });
         Assert.Contains(Find(diff, DatabaseObjectKind.Table, "pedidos").SafeDeltas, d => d is { Category: "Clave ajena", Kind: DeltaKind.Added });
         Assert.Equal(DiffState.Different, Find(diff, DatabaseObjectKind.View, "v_clientes").State);
