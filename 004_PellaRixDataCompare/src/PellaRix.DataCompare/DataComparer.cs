@@ -108,6 +108,11 @@ public sealed class DataComparer
             .Where(name => targetDef.Column(name) is not null)
             .ToArray()
             .ToImmutableArray();
+        // Las mismas columnas con su nombre en el origen, y la llave con el suyo en el destino.
+        string ToTarget(string name) => settings?.ToTargetColumn(name) ?? name;
+        var sourceColumns = table.SafeColumns.OrderBy(column => column.Ordinal).Select(column => column.Name)
+            .Where(name => targetDef.Column(ToTarget(name)) is not null).ToImmutableArray();
+        var targetKey = key.Columns.Select(ToTarget).ToImmutableArray();
         if (columns.IsEmpty)
         {
             return new TableCompareResult(table.Name, targetTable, key.Columns, 0, 0, 0, 0, default, default, "No hay columnas en común entre las dos tablas.");
@@ -115,9 +120,9 @@ public sealed class DataComparer
 
         var excludedClasses = _options.ExcludedColumnClasses;
         var comparedIndexes = Enumerable.Range(0, columns.Length)
-            .Where(index => !key.Columns.Contains(columns[index], StringComparer.OrdinalIgnoreCase)
-                && (settings?.Compares(columns[index]) ?? true)
-                && !IsExcludedByClass(table, columns[index], excludedClasses))
+            .Where(index => !key.Columns.Contains(sourceColumns[index], StringComparer.OrdinalIgnoreCase)
+                && (settings?.Compares(sourceColumns[index]) ?? true)
+                && !IsExcludedByClass(table, sourceColumns[index], excludedClasses))
             .ToArray()
             .ToImmutableArray();
         var textKeys = key.Columns
@@ -125,16 +130,16 @@ public sealed class DataComparer
             .ToArray()
             .ToImmutableArray();
         var tolerances = settings?.EffectiveTolerances(_options) ?? _options.Tolerances;
-        var columnKinds = columns.Select(name => SqlValueKinds.FromDataType(table.Column(name)?.DataType)).ToArray().ToImmutableArray();
+        var columnKinds = sourceColumns.Select(name => SqlValueKinds.FromDataType(table.Column(name)?.DataType)).ToArray().ToImmutableArray();
 
-        var sourcePlan = new ReadPlan(table.Name, key.Columns, columns, settings?.SourceWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, textKeys, tolerances);
-        var targetPlan = new ReadPlan(targetTable, key.Columns, columns, settings?.TargetWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, textKeys, tolerances);
+        var sourcePlan = new ReadPlan(table.Name, key.Columns, sourceColumns, settings?.SourceWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, textKeys, tolerances);
+        var targetPlan = new ReadPlan(targetTable, targetKey, columns, settings?.TargetWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, [.. textKeys.Select(ToTarget)], tolerances);
 
         var blocksToCompare = ImmutableArray<KeyBlock>.Empty;
         var useBlocks = KeyResolver.SupportsBlockHashing(key, table);
         if (useBlocks)
         {
-            blocksToCompare = await PlanBlocksAsync(source, target, sourceDatabase, targetDatabase, table.Name, targetTable, key.Columns[0], columns, sourcePlan.Where, targetPlan.Where, tolerances, columnKinds, progress, cancellationToken).ConfigureAwait(false);
+            blocksToCompare = await PlanBlocksAsync(source, target, sourceDatabase, targetDatabase, table.Name, targetTable, key.Columns[0], targetKey[0], sourceColumns, columns, sourcePlan.Where, targetPlan.Where, tolerances, columnKinds, progress, cancellationToken).ConfigureAwait(false);
             if (blocksToCompare.IsEmpty)
             {
                 return new TableCompareResult(table.Name, targetTable, key.Columns, 0, 0, 0, 0, default, TimeSpan.Zero, "");
@@ -147,8 +152,9 @@ public sealed class DataComparer
         }
 
         var blockFilter = useBlocks ? BuildBlockFilter(key.Columns[0], blocksToCompare) : String.Empty;
+        var targetBlockFilter = useBlocks ? BuildBlockFilter(targetKey[0], blocksToCompare) : String.Empty;
         var sourceFinal = sourcePlan with { Where = Combine(sourcePlan.Where, blockFilter) };
-        var targetFinal = targetPlan with { Where = Combine(targetPlan.Where, blockFilter) };
+        var targetFinal = targetPlan with { Where = Combine(targetPlan.Where, targetBlockFilter) };
 
         return await MergeJoinComparer.CompareAsync(
             DataRowReader.ReadAsync(source, sourceDatabase, sourceFinal, cancellationToken),
@@ -159,7 +165,7 @@ public sealed class DataComparer
             targetTable,
             key.Columns,
             scriptWriter is null ? null : (difference, sourceRow, targetRow)
-                => scriptWriter.WriteAsync(difference, sourceRow, targetRow, columns, key.Columns, cancellationToken),
+                => scriptWriter.WriteAsync(difference, sourceRow, targetRow, columns, targetKey, cancellationToken),
             1000,
             tolerances,
             cancellationToken).ConfigureAwait(false);
@@ -181,16 +187,16 @@ public sealed class DataComparer
             && ColumnClassifier.IsExcluded(definition, excluded);
     }
 
-    private async Task<ImmutableArray<KeyBlock>> PlanBlocksAsync(MySqlConnection source, MySqlConnection target, string sourceDatabase, string targetDatabase, string sourceTable, string targetTable, string keyColumn, ImmutableArray<string> columns, string sourceWhere, string targetWhere, DataTolerances tolerances, ImmutableArray<SqlValueKind> columnKinds, TableProgress progress, CancellationToken cancellationToken)
+    private async Task<ImmutableArray<KeyBlock>> PlanBlocksAsync(MySqlConnection source, MySqlConnection target, string sourceDatabase, string targetDatabase, string sourceTable, string targetTable, string keyColumn, string targetKeyColumn, ImmutableArray<string> sourceColumns, ImmutableArray<string> columns, string sourceWhere, string targetWhere, DataTolerances tolerances, ImmutableArray<SqlValueKind> columnKinds, TableProgress progress, CancellationToken cancellationToken)
     {
         var sourceBlocks = await BlockHasher.PlanBlocksAsync(source, sourceDatabase, sourceTable, keyColumn, _options.HashBlockSize, sourceWhere, cancellationToken).ConfigureAwait(false);
-        var targetBlocks = await BlockHasher.PlanBlocksAsync(target, targetDatabase, targetTable, keyColumn, _options.HashBlockSize, targetWhere, cancellationToken).ConfigureAwait(false);
+        var targetBlocks = await BlockHasher.PlanBlocksAsync(target, targetDatabase, targetTable, targetKeyColumn, _options.HashBlockSize, targetWhere, cancellationToken).ConfigureAwait(false);
         var blocks = Unify(sourceBlocks, targetBlocks);
         progress.ReportBlocks(0, blocks.Length);
 
-        var sourceDigests = await BlockHasher.DigestAsync(source, sourceDatabase, sourceTable, keyColumn, columns, blocks, sourceWhere, tolerances, columnKinds, cancellationToken).ConfigureAwait(false);
+        var sourceDigests = await BlockHasher.DigestAsync(source, sourceDatabase, sourceTable, keyColumn, sourceColumns, blocks, sourceWhere, tolerances, columnKinds, cancellationToken).ConfigureAwait(false);
         progress.ReportBlocks(blocks.Length / 2, blocks.Length);
-        var targetDigests = await BlockHasher.DigestAsync(target, targetDatabase, targetTable, keyColumn, columns, blocks, targetWhere, tolerances, columnKinds, cancellationToken).ConfigureAwait(false);
+        var targetDigests = await BlockHasher.DigestAsync(target, targetDatabase, targetTable, targetKeyColumn, columns, blocks, targetWhere, tolerances, columnKinds, cancellationToken).ConfigureAwait(false);
         progress.ReportBlocks(blocks.Length, blocks.Length);
 
         return BlockHasher.BlocksToCompare(sourceDigests, targetDigests);

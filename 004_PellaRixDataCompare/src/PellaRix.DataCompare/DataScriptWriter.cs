@@ -60,7 +60,9 @@ public sealed class DataScriptWriter : IAsyncDisposable
         };
 
         await _writer.WriteLineAsync(_options.HeaderTemplate.Render(context.Complete(DateTimeOffset.Now)).AsMemory(), cancellationToken).ConfigureAwait(false);
-        await _writer.WriteLineAsync("-- Los cambios van en una transacción: si algo falla, no se aplica nada.".AsMemory(), cancellationToken).ConfigureAwait(false);
+        await _writer.WriteLineAsync((_options.DisableKeys
+            ? "-- AVISO: ALTER TABLE … DISABLE KEYS confirma la transacción: si algo falla, lo ya ejecutado queda aplicado."
+            : "-- Los cambios van en una transacción: si algo falla, no se aplica nada.").AsMemory(), cancellationToken).ConfigureAwait(false);
         await _writer.WriteLineAsync().ConfigureAwait(false);
 
         if (_options.DisableUniqueChecks)
@@ -287,7 +289,8 @@ public static class SqlLiteral
         bool b => b ? "1" : "0",
         byte[] bytes => "0x" + Convert.ToHexString(bytes),
         DateTime dt => Text(dt.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture)),
-        TimeSpan ts => Text(ts.ToString("c", CultureInfo.InvariantCulture)),
+        // TIME va en horas (puede pasar de 24) y con seis decimales como mucho.
+        TimeSpan ts => Text((ts < TimeSpan.Zero ? "-" : "") + string.Create(CultureInfo.InvariantCulture, $"{(long)ts.Duration().TotalHours}:{ts.Duration():mm\\:ss\\.ffffff}")),
         decimal d => d.ToString(CultureInfo.InvariantCulture),
         double d => d.ToString("R", CultureInfo.InvariantCulture),
         float f => f.ToString("R", CultureInfo.InvariantCulture),

@@ -101,4 +101,42 @@ public sealed class DataComparerTests
         Assert.Equal((0L, 1L, 1L), (keyed.Equal, keyed.Different, keyed.OnlyInSource));
         Assert.Equal(4, result.SafeTables.Single(t => t.SourceTable == "clientes").Different);
     }
+
+    [Fact]
+    public async Task A_column_and_the_key_renamed_in_the_target_are_read_under_each_side_s_name()
+    {
+        await using var server = new TestServer();
+        var (source, target) = await CreateAsync(server);
+        await server.ExecuteAsync(target, "ALTER TABLE clientes CHANGE id codigo INT, CHANGE nombre nombre_cliente VARCHAR(20)");
+        var options = DataCompareOptions.Default with
+        {
+            HashBlockSize = 5,
+            Tables = [new TableCompareSettings("clientes", ColumnMappings: [new ColumnMapping("id", "codigo"), new ColumnMapping("nombre", "nombre_cliente")])],
+        };
+
+        var script = new StringWriter();
+        DataCompareResult result;
+        await using (var writer = new DataScriptWriter(script, target, options))
+        {
+            result = await CompareAsync(server, source, target, options, writer);
+        }
+
+        var clientes = result.SafeTables.Single(t => t.SourceTable == "clientes");
+        Assert.Equal((4L, 3L, 2L), (clientes.Different, clientes.OnlyInSource, clientes.OnlyInTarget));
+        Assert.Contains("SET `nombre_cliente` = 'nombre 4' WHERE `codigo` = 4;", script.ToString());
+    }
+
+    [Fact]
+    public async Task The_data_script_writes_a_time_in_hours_and_promises_no_rollback_that_disable_keys_breaks()
+    {
+        var script = new StringWriter();
+        await using (var writer = new DataScriptWriter(script, "d", DataCompareOptions.Default with { DisableKeys = true }))
+        {
+            await writer.WriteHeaderAsync("o");
+        }
+
+        Assert.DoesNotContain("no se aplica nada", script.ToString());
+        Assert.Equal("'25:00:00.500000'", SqlLiteral.For(new TimeSpan(1, 1, 0, 0, 500)));
+        Assert.Equal("'-1:30:00.000000'", SqlLiteral.For(TimeSpan.FromMinutes(-90)));
+    }
 }
