@@ -17,7 +17,7 @@ public static partial class TypeCompatibility
     /// True = reconstruir es obligatorio; false = ALTER TABLE ... MODIFY COLUMN basta.
     ///
     /// Reglas:
-    ///  - Mismo tipo base con menor longitud/precisión o escala -> SÍ.
+    ///  - Mismo tipo base con menor longitud/precisión, escala o dígitos enteros -> SÍ.
     ///  - Mismo tipo base pasando de unsigned a signed -> SÍ.
     ///  - Enteros más pequeños a enteros más grandes -> NO (cabe siempre).
     ///  - Dentro de la familia de texto (char, varchar, tinytext ... longtext) hacia uno mayor -> NO;
@@ -25,6 +25,7 @@ public static partial class TypeCompatibility
     ///  - Igual dentro de la familia binaria (binary, varbinary, tinyblob ... longblob).
     ///  - Entero a decimal/numeric/double -> NO.
     ///  - date a datetime/timestamp -> NO.
+    ///  - Entre tipos base distintos, con menor longitud declarada (char(100) a varchar(10)) -> SÍ.
     ///  - Cualquier otro cambio de tipo base -> SÍ (mejor seguro que redondear).
     /// </summary>
     public static bool IsNarrowing(string targetType, string sourceType)
@@ -47,7 +48,7 @@ public static partial class TypeCompatibility
 
         // Tipos base distintos: lo seguro es considerar que se va a perder algo excepto en
         // casos muy concretos (entero pequeño -> grande) y ensanchamientos dentro de una familia.
-        return !IsSafeWidening(targetBase, sourceBase);
+        return !IsSafeWidening(targetBase, sourceBase) || DeclaredLength(sourceNormalized) < DeclaredLength(targetNormalized);
     }
 
     /// <summary>
@@ -92,6 +93,8 @@ public static partial class TypeCompatibility
         int? newScale = DeclaredScale(newType);
         int? oldScale = DeclaredScale(oldType);
         if (newScale is { } newScaleValue && oldScale is { } oldScaleValue && newScaleValue < oldScaleValue) return true;
+        // Los dígitos de la parte entera: más escala con la misma precisión deja menos.
+        if (newLength - (newScale ?? 0) < oldLength - (oldScale ?? 0)) return true;
 
         bool oldUnsigned = oldType.Contains("unsigned", StringComparison.Ordinal);
         bool newUnsigned = newType.Contains("unsigned", StringComparison.Ordinal);

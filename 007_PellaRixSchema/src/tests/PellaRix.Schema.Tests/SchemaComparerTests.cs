@@ -92,6 +92,16 @@ public sealed class SchemaComparerTests
         Assert.False(delta.IsDestructive);
     }
 
+    [Theory]
+    [InlineData("decimal(10,2)", "decimal(10,4)")]
+    [InlineData("char(100)", "varchar(10)")]
+    public void Fewer_integer_digits_or_a_shorter_length_of_another_type_is_destructive(string targetType, string sourceType)
+    {
+        var diff = new SchemaComparer().Compare(Model("a", MariaDb, Table("t", Column("c", 2, sourceType))), Model("a", MariaDb, Table("t", Column("c", 2, targetType))));
+
+        Assert.True(diff.SafeObjects.Single().SafeDeltas.Single().IsDestructive);
+    }
+
     [Fact]
     public void A_sequence_for_a_server_without_sequences_is_incompatible()
     {

@@ -132,6 +132,19 @@ public sealed class SyncPlannerTests
         Assert.Equal("GRANT 'lectura' TO 'app'@'%'", script.SafeSteps[3].Sql);
         Assert.Equal("SET DEFAULT ROLE 'lectura' FOR 'app'@'%'", script.SafeSteps[4].Sql);
     }
+
+    [Fact]
+    public void What_the_target_grants_beyond_the_source_is_revoked_before_the_grant()
+    {
+        static UserDef App(bool grantOption, params string[] privileges) =>
+            new(new AccountName("app", "%"), Grants: [new PrivilegeGrant(GrantScope.Database, [.. privileges], "d", WithGrantOption: grantOption)]);
+        var source = Model("d", MariaDb, Table("t")) with { Users = [App(false, "SELECT")] };
+        var target = Model("d", MariaDb, Table("t")) with { Users = [App(true, "SELECT", "INSERT")] };
+
+        SyncScript script = Plan(source, target, SchemaCompareOptions.Default with { IgnoreGrants = false });
+
+        Assert.Equal(["REVOKE INSERT, GRANT OPTION ON `d`.* FROM 'app'@'%'", "GRANT SELECT ON `d`.* TO 'app'@'%'"], script.SafeSteps.Select(s => s.Sql));
+    }
 }
 
 public sealed class DialectTests

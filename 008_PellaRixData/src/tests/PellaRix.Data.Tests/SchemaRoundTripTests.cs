@@ -79,8 +79,9 @@ public sealed class SchemaRoundTripTests
     public async Task A_planned_script_applied_to_the_target_leaves_no_difference(bool recreate)
     {
         await using var server = new TestServer();
-        var source = await server.CreateDatabaseAsync("origen", Source);
-        var target = await server.CreateDatabaseAsync("destino", Target);
+        const string unchangedTrigger = "CREATE TRIGGER tr_clientes BEFORE UPDATE ON clientes FOR EACH ROW SET NEW.id = NEW.id";
+        var source = await server.CreateDatabaseAsync("origen", [.. Source, unchangedTrigger]);
+        var target = await server.CreateDatabaseAsync("destino", [.. Target, unchangedTrigger]);
         var options = SchemaCompareOptions.Default with { RecreateTablesInsteadOfAltering = recreate };
         var reader = new SchemaReader();
         await using var sourceSession = await server.Factory.OpenAsync(server.Profile, source);

@@ -112,7 +112,7 @@ public sealed class SyncPlanner
                     var sourceTable = source.Table(item.Name);
                     var targetTable = target.Table(item.Name);
                     if (sourceTable is not null && targetTable is not null)
-                        PlanAlterTable(steps, item, sourceTable, targetTable, target);
+                        PlanAlterTable(steps, item, sourceTable, targetTable, target, items);
                     break;
             }
         }
@@ -143,11 +143,11 @@ public sealed class SyncPlanner
             IsDestructive: true, Note: "Se borra la tabla «" + name + "» y todos sus datos."));
     }
 
-    private void PlanAlterTable(List<ScriptStep> steps, ObjectDiff item, TableDef source, TableDef target, SchemaModel targetModel)
+    private void PlanAlterTable(List<ScriptStep> steps, ObjectDiff item, TableDef source, TableDef target, SchemaModel targetModel, ImmutableArray<ObjectDiff> items)
     {
         if (_options.RecreateTablesInsteadOfAltering)
         {
-            PlanRecreateTable(steps, source, target, targetModel);
+            PlanRecreateTable(steps, source, target, targetModel, items);
             return;
         }
 
@@ -178,7 +178,7 @@ public sealed class SyncPlanner
         }
     }
 
-    private void PlanRecreateTable(List<ScriptStep> steps, TableDef source, TableDef target, SchemaModel targetModel)
+    private void PlanRecreateTable(List<ScriptStep> steps, TableDef source, TableDef target, SchemaModel targetModel, ImmutableArray<ObjectDiff> items)
     {
         var name = target.Name;
         var work = WorkTablePrefix + "nueva_" + name;
@@ -226,6 +226,11 @@ public sealed class SyncPlanner
             IsDestructive: true,
             Note: $"Se borra «{old}», que contiene los datos anteriores de «{name}». " +
                   "Hasta este paso, los datos antiguos todavía estaban ahí."));
+
+        // The triggers went with the old table; the ones the script does not replace are created again.
+        foreach (var trigger in targetModel.SafeTriggers.Where(trigger => string.Equals(trigger.Table, name, StringComparison.OrdinalIgnoreCase)
+                     && !items.Any(item => item.Kind == DatabaseObjectKind.Trigger && string.Equals(item.Name, trigger.Name, StringComparison.OrdinalIgnoreCase))))
+            steps.Add(new ScriptStep(ScriptPhase.Triggers, trigger.Name, _dialect.CreateTrigger(trigger), IsStatementBody: true));
 
         // Keys and the references that were set aside earlier.
         foreach (var key in source.SafeForeignKeys)
@@ -408,7 +413,14 @@ public sealed class SyncPlanner
                 && existing.WithGrantOption == grant.WithGrantOption)
                 continue;
 
-            // GRANT merges with what is already there, so adding the new ones is enough.
+            // GRANT merges with what is already there, so what the target has beyond the source
+            // (privileges or the grant option) is revoked first; then adding the new ones is enough.
+            var surplus = existing?.SafePrivileges.Except(grant.SafePrivileges, StringComparer.OrdinalIgnoreCase).ToList() ?? [];
+            if (existing is { WithGrantOption: true } && !grant.WithGrantOption)
+                surplus.Add("GRANT OPTION");
+            if (existing is not null && surplus.Count > 0)
+                steps.Add(new ScriptStep(ScriptPhase.Users, source.Account.Display, _dialect.Revoke(target, existing with { Privileges = [.. surplus] }),
+                    IsDestructive: true, Note: "Revoca permisos de " + source.Account.Display + "."));
             steps.Add(new ScriptStep(ScriptPhase.Users, source.Account.Display, _dialect.Grant(source, grant)));
         }
 
