@@ -95,7 +95,7 @@ public sealed record DataCompareResult(
     TimeSpan                           Elapsed)
 {
     /// <summary>Resultado vacío.</summary>
-    static public DataCompareResult Empty { get; } =
+    public static DataCompareResult Empty { get; } =
         new(ImmutableArray<TableCompareResult>.Empty, TimeSpan.Zero);
 
     /// <summary>Tablas seguras (vacías si <see cref="Tables"/> no se inicializó).</summary>

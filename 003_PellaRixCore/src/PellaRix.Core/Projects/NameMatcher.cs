@@ -47,18 +47,18 @@ public static class NameMatcher
 
         // De mayor a menor puntuación; a igual puntuación, por nombre de origen.
         var builder = ImmutableArray.CreateBuilder<NameMatch>();
-        var used = new HashSet<string>(StringComparer.Ordinal);
-        var used2 = new HashSet<string>(StringComparer.Ordinal);
+        var usedSources = new HashSet<string>(StringComparer.Ordinal);
+        var usedTargets = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var match in candidates.OrderByDescending(match => match.Score)
                                         .ThenBy(match => match.Source, StringComparer.Ordinal))
         {
-            if (used.Contains(match.Source) || used2.Contains(match.Target))
+            if (usedSources.Contains(match.Source) || usedTargets.Contains(match.Target))
                 continue;
 
             builder.Add(match);
-            used.Add(match.Source);
-            used2.Add(match.Target);
+            usedSources.Add(match.Source);
+            usedTargets.Add(match.Target);
         }
 
         return [.. builder.OrderBy(match => match.Source, StringComparer.OrdinalIgnoreCase)];

@@ -29,7 +29,7 @@ public static class ProjectChain
     /// Profundidad maxima de una cadena antes de declararla demasiado larga.
     /// </param>
     public static ChainValidation Validate(
-        string rootId, Func<string, OmsProject?> lookup, int maxDepth = 10)
+        string rootId, Func<string, OmsProject?> lookup, int maxDepth = ProjectEventList.MaxChainDepth)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(rootId);
         ArgumentNullException.ThrowIfNull(lookup);
@@ -39,9 +39,9 @@ public static class ProjectChain
 
         // Proyectos de la rama que se está recorriendo: el ciclo se comprueba con
         // este conjunto, de modo que la cadena en diamante no se toma por ciclo.
-        HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
+        HashSet<string> onStack = new(StringComparer.OrdinalIgnoreCase);
 
-        ChainValidation? failure = Walk(rootId, lookup, maxDepth, order, stack, seen);
+        ChainValidation? failure = Walk(rootId, lookup, maxDepth, order, stack, onStack);
         return failure ?? new ChainValidation(
             ChainProblem.None,
             order.ToImmutableArray(),

@@ -130,7 +130,6 @@ public sealed record ProjectEventList(ImmutableArray<ProjectEvent> Events)
     public ImmutableArray<string> ChainedProjectIds =>
         Active.Where(e => e.ChainsProject && !string.IsNullOrWhiteSpace(e.TargetProjectId))
               .Select(e => e.TargetProjectId)
-              .ToArray()
               .ToImmutableArray();
 
     public ProjectEventList With(ProjectEvent projectEvent) => new(Events.Add(projectEvent));

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using PellaRix.Core.Projects;
 
 namespace PellaRix.Core.Schema;
@@ -13,13 +14,13 @@ namespace PellaRix.Core.Schema;
 /// the studio: it works on schema metadata only.
 /// </summary>
 public static class ColumnClassifier {
-	private static readonly System.Collections.Immutable.ImmutableHashSet<string> BinaryTypes =
-		System.Collections.Immutable.ImmutableHashSet.Create(
+	private static readonly ImmutableHashSet<string> BinaryTypes =
+		ImmutableHashSet.Create(
 			StringComparer.OrdinalIgnoreCase,
 			"binary", "varbinary", "tinyblob", "blob", "mediumblob", "longblob");
 
-	private static readonly System.Collections.Immutable.ImmutableHashSet<string> TimestampTypes =
-		System.Collections.Immutable.ImmutableHashSet.Create(
+	private static readonly ImmutableHashSet<string> TimestampTypes =
+		ImmutableHashSet.Create(
 			StringComparer.OrdinalIgnoreCase,
 			"timestamp", "datetime");
 
@@ -67,11 +68,11 @@ public static class ColumnClassifier {
 	/// <paramref name="classes"/> requested, with the label to display to the
 	/// user ("why is it excluded").
 	/// </summary>
-	public static System.Collections.Immutable.ImmutableArray<(string ColumnName, ColumnClasses Category, string Reason)>
+	public static ImmutableArray<(string ColumnName, ColumnClasses Category, string Reason)>
 		Detect(TableDef table, ColumnClasses classes) {
 		ArgumentNullException.ThrowIfNull(table);
 
-		var result = System.Collections.Immutable.ImmutableArray.CreateBuilder<(string, ColumnClasses, string)>();
+		var result = ImmutableArray.CreateBuilder<(string, ColumnClasses, string)>();
 		foreach (var column in table.SafeColumns) {
 			var category = Classify(column) & classes;
 			if (category != ColumnClasses.None)

@@ -33,25 +33,25 @@ public static class GrantParser {
 		// MySQL prefixes the type for routines: `GRANT EXECUTE ON PROCEDURE db.x TO …`.
 		// Without reading it back, a grant on a procedure and one on a table
 		// of the same name would be indistinguishable after normalizing.
-		var aRutina = false;
+		var isRoutine = false;
 		foreach (var prefix in new[] { "PROCEDURE ", "FUNCTION ", "TABLE " }) {
 			if (target.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) {
-				aRutina = !prefix.StartsWith("TABLE", StringComparison.OrdinalIgnoreCase);
+				isRoutine = !prefix.StartsWith("TABLE", StringComparison.OrdinalIgnoreCase);
 				target = target[prefix.Length..].Trim();
 				break;
 			}
 		}
 
-		var (database, objeto) = SplitTarget(target);
-		var (privileges, columnas) = SplitPrivileges(head);
+		var (database, objectName) = SplitTarget(target);
+		var (privileges, columns) = SplitPrivileges(head);
 		if (privileges.IsEmpty) return false;
 
-		var scope = DecideScope(database, objeto, columnas, aRutina);
+		var scope = DecideScope(database, objectName, columns, isRoutine);
 		// For a global grant, Database and Object are not meaningful.
 		grant = new PrivilegeGrant(scope, privileges,
 			scope == GrantScope.Global ? string.Empty : database,
-			scope is GrantScope.Global or GrantScope.Database ? string.Empty : objeto,
-			columnas, withGrantOption);
+			scope is GrantScope.Global or GrantScope.Database ? string.Empty : objectName,
+			columns, withGrantOption);
 
 		return true;
 	}
@@ -100,7 +100,7 @@ public static class GrantParser {
 		return (Unquote(target), string.Empty);
 	}
 
-	private static (ImmutableArray<string> Privileges, ImmutableArray<string> Columnas) SplitPrivileges(string text) {
+	private static (ImmutableArray<string> Privileges, ImmutableArray<string> Columns) SplitPrivileges(string text) {
 		// A privilege may carry a column list, as in UPDATE (a, b).
 		var privileges = ImmutableArray.CreateBuilder<string>();
 		var columns = ImmutableArray.CreateBuilder<string>();
@@ -123,8 +123,8 @@ public static class GrantParser {
 			if (columns.Count > 0) continue;
 
 			var close = entry.LastIndexOf(')');
-			var dentro = close > open ? entry[(open + 1)..close] : entry[(open + 1)..];
-			foreach (var columnToken in dentro.Split(',')) {
+			var inside = close > open ? entry[(open + 1)..close] : entry[(open + 1)..];
+			foreach (var columnToken in inside.Split(',')) {
 				var column = Unquote(columnToken.Trim());
 				if (column.Length > 0) columns.Add(column);
 			}
@@ -137,36 +137,36 @@ public static class GrantParser {
 
 	/// <summary>Splits by commas ignoring those inside parentheses or backticks.</summary>
 	private static IEnumerable<string> SplitTopLevel(string text) {
-		var inicio = 0;
-		var profundidad = 0;
-		var enComillas = false;
+		var start = 0;
+		var depth = 0;
+		var inQuote = false;
 
 		for (var i = 0; i < text.Length; i++) {
 			var character = text[i];
-			if (character == '`') { enComillas = !enComillas; continue; }
-			if (!enComillas && character == '(') { profundidad++; continue; }
-			if (!enComillas && character == ')') { profundidad--; continue; }
-			if (!enComillas && profundidad == 0 && character == ',') {
-				yield return text[inicio..i];
-				inicio = i + 1;
+			if (character == '`') { inQuote = !inQuote; continue; }
+			if (!inQuote && character == '(') { depth++; continue; }
+			if (!inQuote && character == ')') { depth--; continue; }
+			if (!inQuote && depth == 0 && character == ',') {
+				yield return text[start..i];
+				start = i + 1;
 			}
 		}
 
-		yield return text[inicio..];
+		yield return text[start..];
 	}
 
 	/// <summary>Position of a keyword ignoring backticks and parentheses.</summary>
 	private static int FindKeyword(string text, string keyword) {
-		var enComillas = false;
-		var profundidad = 0;
+		var inQuote = false;
+		var depth = 0;
 
 		for (var i = 0; i + keyword.Length <= text.Length; i++) {
 			var character = text[i];
-			if (character == '`') { enComillas = !enComillas; continue; }
-			if (enComillas) continue;
-			if (character == '(') { profundidad++; continue; }
-			if (character == ')') { profundidad--; continue; }
-			if (profundidad != 0) continue;
+			if (character == '`') { inQuote = !inQuote; continue; }
+			if (inQuote) continue;
+			if (character == '(') { depth++; continue; }
+			if (character == ')') { depth--; continue; }
+			if (depth != 0) continue;
 			if (string.Compare(text, i, keyword, 0, keyword.Length, StringComparison.OrdinalIgnoreCase) == 0) return i;
 		}
 
@@ -182,11 +182,11 @@ public static class GrantParser {
 		return trimmed;
 	}
 
-	private static GrantScope DecideScope(string database, string objeto, ImmutableArray<string> columnas, bool esRutina) {
+	private static GrantScope DecideScope(string database, string objectName, ImmutableArray<string> columns, bool isRoutine) {
 		if (string.IsNullOrEmpty(database)) return GrantScope.Global;
-		if (esRutina) return GrantScope.Routine;
-		if (string.IsNullOrEmpty(objeto) || objeto == "*") return GrantScope.Database;
-		if (!columnas.IsDefaultOrEmpty) return GrantScope.Column;
+		if (isRoutine) return GrantScope.Routine;
+		if (string.IsNullOrEmpty(objectName) || objectName == "*") return GrantScope.Database;
+		if (!columns.IsDefaultOrEmpty) return GrantScope.Column;
 		return GrantScope.Table;
 	}
 }

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using PellaRix.Core.Sql;
 
 namespace PellaRix.Core.Schema;
 
@@ -31,9 +32,9 @@ public sealed record PrivilegeGrant(
     public string TargetSql => Scope switch
     {
         GrantScope.Global => "*.*",
-        GrantScope.Database => PellaRix.Core.Sql.SqlIdentifier.Quote(Database) + ".*",
-        GrantScope.Routine => PellaRix.Core.Sql.SqlIdentifier.QualifiedName(Database, Object) ?? "",
-        _ => PellaRix.Core.Sql.SqlIdentifier.QualifiedName(Database, Object)!
+        GrantScope.Database => SqlIdentifier.Quote(Database) + ".*",
+        GrantScope.Routine => SqlIdentifier.QualifiedName(Database, Object),
+        _ => SqlIdentifier.QualifiedName(Database, Object)
     };
 
     /// <summary>The quoted privilege list, including a column list for column-scope grants.</summary>
@@ -43,7 +44,7 @@ public sealed record PrivilegeGrant(
         {
             if (Scope != GrantScope.Column || SafeColumns.IsEmpty)
                 return string.Join(", ", SafePrivileges);
-            var columns = string.Join(", ", SafeColumns.Select(PellaRix.Core.Sql.SqlIdentifier.Quote));
+            var columns = string.Join(", ", SafeColumns.Select(SqlIdentifier.Quote));
             return string.Join(", ", SafePrivileges.Select(privilege => privilege + " (" + columns + ")"));
         }
     }

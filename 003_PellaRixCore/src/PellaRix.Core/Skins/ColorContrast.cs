@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace PellaRix.Core.Skins;
 
 /// <summary>
@@ -67,12 +69,12 @@ public readonly record struct RgbColor(byte R, byte G, byte B)
         }
 
         return new RgbColor(
-            byte.Parse(span[..2], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
-            byte.Parse(span.Slice(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture),
-            byte.Parse(span[4..], System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture));
+            byte.Parse(span[..2], NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+            byte.Parse(span.Slice(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture),
+            byte.Parse(span[4..], NumberStyles.HexNumber, CultureInfo.InvariantCulture));
     }
 
     /// <summary>Forma canónica en mayúsculas con "#" inicial.</summary>
     public override string ToString() =>
-        string.Create(System.Globalization.CultureInfo.InvariantCulture, $"#{R:X2}{G:X2}{B:X2}");
+        string.Create(CultureInfo.InvariantCulture, $"#{R:X2}{G:X2}{B:X2}");
 }

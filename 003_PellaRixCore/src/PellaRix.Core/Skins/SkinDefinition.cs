@@ -1,6 +1,4 @@
 using System.Collections.Frozen;
-using System.Runtime.InteropServices;
-using PellaRix.Core.Skins;
 
 namespace PellaRix.Core.Skins;
 
@@ -33,11 +31,11 @@ public sealed record SkinDefinition(
 		ArgumentException.ThrowIfNullOrWhiteSpace(displayName);
 		ArgumentNullException.ThrowIfNull(values);
 
-		var parsed = ImmutableCollectionsMarshal.AsImmutableArray(values
+		var parsed = values
 			.Select(pair => new KeyValuePair<SkinToken, RgbColor>(pair.Key, RgbColor.Parse(pair.Value)))
-			.ToArray());
+			.ToFrozenDictionary();
 
-		return new SkinDefinition(id, displayName, isDark, parsed.ToFrozenDictionary());
+		return new SkinDefinition(id, displayName, isDark, parsed);
 	}
 
 	/// <summary>Color of a token; throws if the skin does not define it.</summary>

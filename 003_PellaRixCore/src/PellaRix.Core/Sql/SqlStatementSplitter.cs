@@ -29,32 +29,32 @@ public static class SqlStatementSplitter
         var delimiter = DefaultDelimiter;
         int start = 0;      // posición actual del recorrido
         int flushed = 0;    // origen del texto aún sin emitir
-        int rango = 1;      // línea de 1 base
-        int rangoInicio = 0;
-        int protegido = 0;
+        int line = 1;       // línea de 1 base
+        int statementLine = 0;
+        int protectedIndex = 0;
         while (start < script.Length)
         {
-            while (protegido < protectedRanges.Length && protectedRanges[protegido].End <= start)
-                protegido++;
-            if (protegido < protectedRanges.Length &&
-                start >= protectedRanges[protegido].Start &&
-                start < protectedRanges[protegido].End)
+            while (protectedIndex < protectedRanges.Length && protectedRanges[protectedIndex].End <= start)
+                protectedIndex++;
+            if (protectedIndex < protectedRanges.Length &&
+                start >= protectedRanges[protectedIndex].Start &&
+                start < protectedRanges[protectedIndex].End)
             {
-                var range = protectedRanges[protegido];
+                var range = protectedRanges[protectedIndex];
                 var end = range.End;
-                if (!range.SkipLine && rangoInicio == 0)
-                    rangoInicio = rango;
+                if (!range.SkipLine && statementLine == 0)
+                    statementLine = line;
                 for (var index = start; index < end; index++)
                 {
                     if (script[index] == '\n')
-                        rango++;
+                        line++;
                 }
                 start = end;
                 continue;
             }
             // Un metacomando DELIMITER sólo se reconoce antes de cualquier
             // contenido de la sentencia en curso.
-            if (rangoInicio == 0 && MatchesAt(script, start, "DELIMITER"))
+            if (statementLine == 0 && MatchesAt(script, start, "DELIMITER"))
             {
                 var afterKeyword = start + "DELIMITER".Length;
                 if (afterKeyword >= script.Length || char.IsWhiteSpace(script[afterKeyword]))
@@ -65,7 +65,7 @@ public static class SqlStatementSplitter
                     // Consume el resto de la línea del comando.
                     var newline = script.IndexOf('\n', start);
                     start = newline < 0 ? script.Length : newline + 1;
-                    rango++;
+                    line++;
                     flushed = start;
                     continue;
                 }
@@ -74,29 +74,29 @@ public static class SqlStatementSplitter
             // Sólo cuenta el delimitador vigente.
             if (MatchesAt(script, start, delimiter))
             {
-                Add(statements, script[flushed..start], flushed, rangoInicio);
+                Add(statements, script[flushed..start], flushed, statementLine);
                 start += delimiter.Length;
                 flushed = start;
-                rangoInicio = 0;
+                statementLine = 0;
             }
             else
             {
                 var c = script[start];
                 if (c == '\n')
                 {
-                    rango++;
+                    line++;
                 }
-                else if (rangoInicio == 0 && !char.IsWhiteSpace(c))
+                else if (statementLine == 0 && !char.IsWhiteSpace(c))
                 {
-                    // Primer contenido significativo del rango actual.
-                    rangoInicio = rango;
+                    // Primer contenido significativo del line actual.
+                    statementLine = line;
                 }
                 start++;
             }
         }
 
-        if (flushed < script.Length && rangoInicio > 0)
-            Add(statements, script[flushed..], flushed, rangoInicio);
+        if (flushed < script.Length && statementLine > 0)
+            Add(statements, script[flushed..], flushed, statementLine);
 
         return statements.ToImmutable();
     }

@@ -61,10 +61,10 @@ public static class SqlTokenizer
 
             if (c == '/' && position + 1 < sql.Length && sql[position + 1] == '*')
             {
-                var declarative = position + 2 < sql.Length && sql[position + 2] == '!';
+                var executable = position + 2 < sql.Length && sql[position + 2] == '!';
                 position = ReadBlockComment(sql, position);
                 tokens.Add(new SqlToken(
-                    declarative ? SqlTokenKind.ExecutableComment : SqlTokenKind.Comment,
+                    executable ? SqlTokenKind.ExecutableComment : SqlTokenKind.Comment,
                     sql[start..position], start));
                 continue;
             }
