@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Linq;
-using System.Runtime.InteropServices;
 
 namespace PellaRix.Core.Projects;
 
@@ -73,7 +72,7 @@ public sealed class RunQueue : IDisposable
     /// <summary>Huecos de la cola, en orden de inscripción. Incluye los ya terminados, para poder verlos.</summary>
     public ImmutableArray<RunSlot> Slots
     {
-        get { lock (_gate) return ImmutableCollectionsMarshal.AsImmutableArray(_slots.ToArray()); }
+        get { lock (_gate) return [.. _slots]; }
     }
 
     /// <summary>Trabajos en curso, para el contador "En curso".</summary>
@@ -154,9 +153,8 @@ public sealed class RunQueue : IDisposable
                 return ImmutableArray<RunSlot>.Empty;
             }
 
-            return ImmutableCollectionsMarshal.AsImmutableArray(_slots.Where(other => other.State == RunState.Queued)
-                .Take(freeSeat)
-                .ToArray());
+            return [.. _slots.Where(other => other.State == RunState.Queued)
+                .Take(freeSeat)];
         }
     }
 

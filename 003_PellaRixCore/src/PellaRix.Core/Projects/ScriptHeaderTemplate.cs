@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 
 namespace PellaRix.Core.Projects;
 
@@ -20,7 +19,7 @@ public sealed record ScriptHeaderTemplate(string Text = "")
 
     public string EffectiveText => string.IsNullOrWhiteSpace(Text) ? DefaultText : Text;
 
-    public static ImmutableArray<(string Marker, string Description)> Markers { get; } = ImmutableCollectionsMarshal.AsImmutableArray(
+    public static ImmutableArray<(string Marker, string Description)> Markers { get; } =
     [
         ("%ApplyServer%", "Servidor donde se aplica el script."),
         ("%ApplyDatabase%", "Base donde se aplica."),
@@ -31,7 +30,7 @@ public sealed record ScriptHeaderTemplate(string Text = "")
         ("%Project%", "Nombre del proyecto."),
         ("%AppName%", "Nombre del producto."),
         ("%AppVersion%", "Versión del producto."),
-    ]);
+    ];
 
     public string Render(ScriptHeaderContext context)
     {

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 
 namespace PellaRix.Core.Schema;
 
@@ -65,8 +64,7 @@ public sealed record UserDef(
         ArgumentNullException.ThrowIfNull(comparer);
         return this with
         {
-            Grants = ImmutableCollectionsMarshal.AsImmutableArray(
-                SafeGrants.Where(grant => grant.AppliesTo(database, comparer)).ToArray()),
+            Grants = [.. SafeGrants.Where(grant => grant.AppliesTo(database, comparer))],
         };
     }
 }
