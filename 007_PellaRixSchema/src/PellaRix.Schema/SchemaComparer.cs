@@ -1,5 +1,7 @@
 using System.Collections.Immutable;
+using System.Globalization;
 using PellaRix.Core.Catalog;
+using PellaRix.Core.Connections;
 using PellaRix.Core.Projects;
 using PellaRix.Core.Schema;
 
@@ -144,8 +146,8 @@ public sealed class SchemaComparer
                 if (!_options.IgnoreColumnOrder && left.Ordinal != right.Ordinal)
                 {
                     yield return new PropertyDelta(DeltaKind.Changed, "Columna", name, "posición",
-                        left.Ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                        right.Ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                        left.Ordinal.ToString(CultureInfo.InvariantCulture),
+                        right.Ordinal.ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -297,17 +299,17 @@ public sealed class SchemaComparer
         foreach (var kind in new[] { RoutineKind.Procedure, RoutineKind.Function })
         {
             var objectKind = kind == RoutineKind.Procedure ? DatabaseObjectKind.Procedure : DatabaseObjectKind.Function;
-            var left = source.SafeRoutines.Where(r => r.Kind == kind).ToArray().ToImmutableArray();
-            var right = target.SafeRoutines.Where(r => r.Kind == kind).ToArray().ToImmutableArray();
+            var sourceRoutines = source.SafeRoutines.Where(r => r.Kind == kind).ToImmutableArray();
+            var targetRoutines = target.SafeRoutines.Where(r => r.Kind == kind).ToImmutableArray();
 
-            foreach (var (plan, replacement, name) in Pair(left, right, r => r.Name, objectKind))
+            foreach (var (left, right, name) in Pair(sourceRoutines, targetRoutines, r => r.Name, objectKind))
             {
-                if (plan is null)
+                if (left is null)
                 {
                     yield return new ObjectDiff(objectKind, name, DiffState.OnlyInTarget);
                     continue;
                 }
-                if (replacement is null)
+                if (right is null)
                 {
                     yield return new ObjectDiff(objectKind, name, DiffState.OnlyInSource);
                     continue;
@@ -315,14 +317,14 @@ public sealed class SchemaComparer
 
                 var deltas = ImmutableArray.CreateBuilder<PropertyDelta>();
                 var category = objectKind == DatabaseObjectKind.Procedure ? "Procedimiento" : "Función";
-                AddIfDifferent(deltas, category, name, "cuerpo", plan.Body, replacement.Body);
-                AddIfDifferent(deltas, category, name, "parámetros", plan.ParameterSignature, replacement.ParameterSignature);
-                AddIfDifferent(deltas, category, name, "tipo devuelto", plan.ReturnType, replacement.ReturnType);
-                AddIfDifferent(deltas, category, name, "definidor", plan.Definer, replacement.Definer);
-                AddIfDifferent(deltas, category, name, "seguridad", plan.SecurityType, replacement.SecurityType);
-                AddIfDifferent(deltas, category, name, "acceso a datos", plan.DataAccess, replacement.DataAccess);
-                if (plan.IsDeterministic != replacement.IsDeterministic)
-                    deltas.Add(new PropertyDelta(DeltaKind.Changed, category, name, "determinista", plan.IsDeterministic ? "sí" : "no", replacement.IsDeterministic ? "sí" : "no"));
+                AddIfDifferent(deltas, category, name, "cuerpo", left.Body, right.Body);
+                AddIfDifferent(deltas, category, name, "parámetros", left.ParameterSignature, right.ParameterSignature);
+                AddIfDifferent(deltas, category, name, "tipo devuelto", left.ReturnType, right.ReturnType);
+                AddIfDifferent(deltas, category, name, "definidor", left.Definer, right.Definer);
+                AddIfDifferent(deltas, category, name, "seguridad", left.SecurityType, right.SecurityType);
+                AddIfDifferent(deltas, category, name, "acceso a datos", left.DataAccess, right.DataAccess);
+                if (left.IsDeterministic != right.IsDeterministic)
+                    deltas.Add(new PropertyDelta(DeltaKind.Changed, category, name, "determinista", left.IsDeterministic ? "sí" : "no", right.IsDeterministic ? "sí" : "no"));
                 yield return new ObjectDiff(objectKind, name, deltas.Count == 0 ? DiffState.Equal : DiffState.Different, deltas.ToImmutable());
             }
         }
@@ -400,8 +402,8 @@ public sealed class SchemaComparer
             }
 
             var deltas = ImmutableArray.CreateBuilder<PropertyDelta>();
-            AddIfDifferent(deltas, "Secuencia", name, "incremento", left.Increment.ToString(System.Globalization.CultureInfo.InvariantCulture), right.Increment.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            AddIfDifferent(deltas, "Secuencia", name, "valor inicial", left.StartValue.ToString(System.Globalization.CultureInfo.InvariantCulture), right.StartValue.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            AddIfDifferent(deltas, "Secuencia", name, "incremento", left.Increment.ToString(CultureInfo.InvariantCulture), right.Increment.ToString(CultureInfo.InvariantCulture));
+            AddIfDifferent(deltas, "Secuencia", name, "valor inicial", left.StartValue.ToString(CultureInfo.InvariantCulture), right.StartValue.ToString(CultureInfo.InvariantCulture));
             if (left.Cycles != right.Cycles)
                 deltas.Add(new PropertyDelta(DeltaKind.Changed, "Secuencia", name, "cíclica", left.Cycles ? "sí" : "no", right.Cycles ? "sí" : "no"));
             yield return new ObjectDiff(DatabaseObjectKind.Sequence, name,
@@ -446,7 +448,7 @@ public sealed class SchemaComparer
             deltas.Add(new PropertyDelta(DeltaKind.Changed, category, name, property, sourceValue, targetValue));
     }
 
-    private static string IncompatibilityOf(TableDef table, PellaRix.Core.Connections.ServerInfo target)
+    private static string IncompatibilityOf(TableDef table, ServerInfo target)
     {
         if (table.IsSystemVersioned && !target.SupportsSystemVersioning)
             return "El versionado de sistema solo existe en MariaDB 10.3 y posteriores.";

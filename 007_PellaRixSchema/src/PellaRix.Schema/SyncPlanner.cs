@@ -186,12 +186,12 @@ public sealed class SyncPlanner
 
         // Outside references to a table that is being replaced are set aside first;
         // otherwise neither the copy nor the swap could go through.
-        var set = new List<(string Table, ForeignKeyDef Key)>();
+        var setAside = new List<(string Table, ForeignKeyDef Key)>();
         foreach (var other in targetModel.SafeTables)
             if (!string.Equals(other.Name, name, StringComparison.OrdinalIgnoreCase))
                 foreach (var key in other.SafeForeignKeys.Where(key => string.Equals(key.ReferencedTable, name, StringComparison.OrdinalIgnoreCase)))
                 {
-                    set.Add((other.Name, key));
+                    setAside.Add((other.Name, key));
                     steps.Add(new ScriptStep(ScriptPhase.DropDependents, other.Name, _dialect.DropForeignKey(other.Name, key.Name),
                         Note: $"«{other.Name}» apunta a «{name}», que se va a recrear: la clave " +
                             "ajena se quita ahora y se vuelve a crear al final."));
@@ -205,7 +205,7 @@ public sealed class SyncPlanner
         // Columns that exist on both sides.
         var columns = source.SafeColumns.Select(column => column.Name).Where(column => target.Column(column) is not null).ToImmutableArray();
         // Columns the source no longer has; their data is lost.
-        var created = target.SafeColumns.Select(column => column.Name).Where(column => source.Column(column) is null).ToImmutableArray();
+        var lost = target.SafeColumns.Select(column => column.Name).Where(column => source.Column(column) is null).ToImmutableArray();
 
         if (columns.IsEmpty)
             steps.Add(new ScriptStep(ScriptPhase.Table, name,
@@ -213,11 +213,11 @@ public sealed class SyncPlanner
                 IsDestructive: true, Note: "«" + name + "» se recrea sin copiar filas: no hay ninguna columna en común."));
         else
             steps.Add(new ScriptStep(ScriptPhase.Table, name, _dialect.CopyRows(name, work, columns),
-                IsDestructive: !created.IsEmpty, InvolvesLargeTable: IsLikelyLarge(target),
-                Note: created.IsEmpty
+                IsDestructive: !lost.IsEmpty, InvolvesLargeTable: IsLikelyLarge(target),
+                Note: lost.IsEmpty
                     ? $"Se copian las {columns.Length} columnas de «{name}»."
                     : $"«{name}»: no se copian las columnas que no existen en el origen " +
-                        $"({string.Join(", ", created)}). Sus datos se pierden."));
+                        $"({string.Join(", ", lost)}). Sus datos se pierden."));
 
         // The table is put in place with one rename
         steps.Add(new ScriptStep(ScriptPhase.Table, name, _dialect.SwapTables(name, work, old),
@@ -235,7 +235,7 @@ public sealed class SyncPlanner
         // Keys and the references that were set aside earlier.
         foreach (var key in source.SafeForeignKeys)
             steps.Add(new ScriptStep(ScriptPhase.Constraints, name, _dialect.AddForeignKey(name, NamedKey(key, name))));
-        foreach (var (table, key) in set)
+        foreach (var (table, key) in setAside)
             steps.Add(new ScriptStep(ScriptPhase.Constraints, table, _dialect.AddForeignKey(table, NamedKey(key, table)),
                 Note: $"Se recupera la clave ajena de «{table}» hacia «{name}»."));
     }
@@ -292,11 +292,7 @@ public sealed class SyncPlanner
                 // Dropping a column drops its indexes along with it
                 var extra = FindIndexByDisplay(target, delta.Name);
                 if (extra is not null && !GoesAwayWithItsColumns(extra, droppedColumns))
-                {
-                    var drop = FindIndexByDisplay(target, delta.Name);
-                    if (drop is not null)
-                        steps.Add(new ScriptStep(ScriptPhase.Table, target.Name, _dialect.DropIndex(target.Name, IndexNameOf(drop))));
-                }
+                    steps.Add(new ScriptStep(ScriptPhase.Table, target.Name, _dialect.DropIndex(target.Name, IndexNameOf(extra))));
                 break;
 
             case DeltaKind.Changed:

@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Runtime.InteropServices;
 using PellaRix.Core.Catalog;
 using PellaRix.Core.Schema;
 
@@ -41,7 +40,7 @@ public static class UserComparer
                 targetUser.Account.Display, DiffState.OnlyInTarget, default, string.Empty, Describe(targetUser)));
         }
 
-        return diffs.ToArray().OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).ToImmutableArray();
+        return diffs.OrderBy(o => o.Name, StringComparer.OrdinalIgnoreCase).ToImmutableArray();
     }
 
     private static ImmutableArray<PropertyDelta> CompareOne(UserDef source, UserDef target)
@@ -61,8 +60,8 @@ public static class UserComparer
             if (!sourceGrant.SafePrivileges.SequenceEqual(targetGrant.SafePrivileges, StringComparer.OrdinalIgnoreCase)
                 || sourceGrant.WithGrantOption != targetGrant.WithGrantOption)
             {
-                bool destructive = targetGrant.SafePrivileges.Any(privilegio =>
-                    !sourceGrant.SafePrivileges.Contains(privilegio, StringComparer.OrdinalIgnoreCase));
+                bool destructive = targetGrant.SafePrivileges.Any(privilege =>
+                    !sourceGrant.SafePrivileges.Contains(privilege, StringComparer.OrdinalIgnoreCase));
                 changes.Add(new PropertyDelta(DeltaKind.Changed, "Permiso", Target(sourceGrant), "privilegios",
                     sourceGrant.PrivilegesSql + (sourceGrant.WithGrantOption ? " (con GRANT OPTION)" : ""),
                     targetGrant.PrivilegesSql + (targetGrant.WithGrantOption ? " (con GRANT OPTION)" : ""), destructive));

@@ -1,4 +1,5 @@
 using System.Text;
+using PellaRix.Core.Connections;
 using PellaRix.Core.Projects;
 using PellaRix.Core.Schema;
 
@@ -12,12 +13,12 @@ namespace PellaRix.Schema;
 public sealed class MariaDbDialect : MySqlDialect
 {
     /// <summary>A generator for <paramref name="server"/> under the default comparison rules.</summary>
-    public MariaDbDialect(PellaRix.Core.Connections.ServerInfo server) : base(server)
+    public MariaDbDialect(ServerInfo server) : base(server)
     {
     }
 
     /// <summary>A generator for <paramref name="server"/> under <paramref name="options"/>.</summary>
-    public MariaDbDialect(PellaRix.Core.Connections.ServerInfo server, SchemaCompareOptions options) : base(server, options)
+    public MariaDbDialect(ServerInfo server, SchemaCompareOptions options) : base(server, options)
     {
     }
 

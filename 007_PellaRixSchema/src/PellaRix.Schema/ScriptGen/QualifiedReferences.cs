@@ -95,7 +95,7 @@ public static class QualifiedReferences
             Events = model.SafeEvents.Select(ev => ev with { Body = RewriteSql(ev.Body) }).ToImmutableArray(),
         };
 
-        string RewriteSql(string? sql) => string.IsNullOrEmpty(sql) ? sql ?? string.Empty : Rewrite(sql!, own, mappings);
+        string RewriteSql(string? sql) => string.IsNullOrEmpty(sql) ? sql ?? string.Empty : Rewrite(sql, own, mappings);
     }
 
     /// <summary>Whether a qualifier <c>.</c> identifier pair follows, skipping trivia.</summary>

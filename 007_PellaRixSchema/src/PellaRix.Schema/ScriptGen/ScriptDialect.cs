@@ -1,4 +1,5 @@
 using PellaRix.Core.Connections;
+using PellaRix.Core.Projects;
 
 namespace PellaRix.Schema;
 
@@ -16,7 +17,7 @@ public static class ScriptDialect
     }
 
     /// <inheritdoc cref="For(ServerInfo)" />
-    public static IScriptDialect For(ServerInfo server, PellaRix.Core.Projects.SchemaCompareOptions options)
+    public static IScriptDialect For(ServerInfo server, SchemaCompareOptions options)
     {
         ArgumentNullException.ThrowIfNull(server);
         ArgumentNullException.ThrowIfNull(options);
