@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using System.Text.Json;
 using PellaRix.Core.Projects;
 using PellaRix.Platform;
 
@@ -70,7 +71,7 @@ public sealed class ProjectRepository(IAppPaths paths) : IProjectRepository
             {
                 project = LoadTemplate(path);
             }
-            catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or JsonException)
             {
                 continue;
             }
