@@ -73,14 +73,12 @@ public sealed class DataComparer
                 .Select(settings => sourceSchema.Table(settings.SourceTable))
                 .Where(table => table is not null)
                 .Select(table => table!)
-                .ToArray()
                 .ToImmutableArray();
         }
 
         var names = targetSchema.NameComparer;
         return sourceSchema.SafeTables
             .Where(table => targetSchema.SafeTables.Any(other => names.Equals(other.Name, table.Name)))
-            .ToArray()
             .ToImmutableArray();
     }
 
@@ -106,7 +104,6 @@ public sealed class DataComparer
             .OrderBy(column => column.Ordinal)
             .Select(column => settings?.ToTargetColumn(column.Name) ?? column.Name)
             .Where(name => targetDef.Column(name) is not null)
-            .ToArray()
             .ToImmutableArray();
         // Las mismas columnas con su nombre en el origen, y la llave con el suyo en el destino.
         string ToTarget(string name) => settings?.ToTargetColumn(name) ?? name;
@@ -123,17 +120,15 @@ public sealed class DataComparer
             .Where(index => !key.Columns.Contains(sourceColumns[index], StringComparer.OrdinalIgnoreCase)
                 && (settings?.Compares(sourceColumns[index]) ?? true)
                 && !IsExcludedByClass(table, sourceColumns[index], excludedClasses))
-            .ToArray()
             .ToImmutableArray();
         var textKeys = key.Columns
             .Where(name => table.Column(name) is { } column && IsTextType(column.DataType))
-            .ToArray()
             .ToImmutableArray();
         var tolerances = settings?.EffectiveTolerances(_options) ?? _options.Tolerances;
-        var columnKinds = sourceColumns.Select(name => SqlValueKinds.FromDataType(table.Column(name)?.DataType)).ToArray().ToImmutableArray();
+        var columnKinds = sourceColumns.Select(name => SqlValueKinds.FromDataType(table.Column(name)?.DataType)).ToImmutableArray();
 
-        var sourcePlan = new ReadPlan(table.Name, key.Columns, sourceColumns, settings?.SourceWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, textKeys, tolerances);
-        var targetPlan = new ReadPlan(targetTable, targetKey, columns, settings?.TargetWhere ?? String.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, [.. textKeys.Select(ToTarget)], tolerances);
+        var sourcePlan = new ReadPlan(table.Name, key.Columns, sourceColumns, settings?.SourceWhere ?? string.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, textKeys, tolerances);
+        var targetPlan = new ReadPlan(targetTable, targetKey, columns, settings?.TargetWhere ?? string.Empty, settings?.Conversions ?? ImmutableArray<ColumnConversion>.Empty, [.. textKeys.Select(ToTarget)], tolerances);
 
         var blocksToCompare = ImmutableArray<KeyBlock>.Empty;
         var useBlocks = KeyResolver.SupportsBlockHashing(key, table);
@@ -151,8 +146,8 @@ public sealed class DataComparer
             await scriptWriter.BeginTableAsync(targetTable, columns, cancellationToken).ConfigureAwait(false);
         }
 
-        var blockFilter = useBlocks ? BuildBlockFilter(key.Columns[0], blocksToCompare) : String.Empty;
-        var targetBlockFilter = useBlocks ? BuildBlockFilter(targetKey[0], blocksToCompare) : String.Empty;
+        var blockFilter = useBlocks ? BuildBlockFilter(key.Columns[0], blocksToCompare) : string.Empty;
+        var targetBlockFilter = useBlocks ? BuildBlockFilter(targetKey[0], blocksToCompare) : string.Empty;
         var sourceFinal = sourcePlan with { Where = Combine(sourcePlan.Where, blockFilter) };
         var targetFinal = targetPlan with { Where = Combine(targetPlan.Where, targetBlockFilter) };
 
@@ -166,7 +161,7 @@ public sealed class DataComparer
             key.Columns,
             scriptWriter is null ? null : (difference, sourceRow, targetRow)
                 => scriptWriter.WriteAsync(difference, sourceRow, targetRow, columns, targetKey, cancellationToken),
-            1000,
+            TableCompareResult.MaxSamples,
             tolerances,
             cancellationToken).ConfigureAwait(false);
     }
@@ -240,11 +235,11 @@ public sealed class DataComparer
     {
         if (blocks.IsDefaultOrEmpty)
         {
-            return String.Empty;
+            return string.Empty;
         }
 
         var quoted = SqlIdentifier.Quote(keyColumn);
-        return "(" + String.Join(" OR ", blocks.Select(block => "(" + block.Condition(quoted) + ")")) + ")";
+        return "(" + string.Join(" OR ", blocks.Select(block => "(" + block.Condition(quoted) + ")")) + ")";
     }
 
     private static bool IsTextType(string dataType) => dataType.ToLowerInvariant() is
@@ -252,12 +247,12 @@ public sealed class DataComparer
 
     private static string? Combine(string? first, string? second)
     {
-        if (String.IsNullOrWhiteSpace(first))
+        if (string.IsNullOrWhiteSpace(first))
         {
             return second;
         }
 
-        return String.IsNullOrWhiteSpace(second) ? first : $"({first}) AND ({second})";
+        return string.IsNullOrWhiteSpace(second) ? first : $"({first}) AND ({second})";
     }
 
     /// <summary>Enlaza el progreso reportado con el índice de la tabla actual.</summary>

@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using ImmutableCollectionsMarshal = System.Runtime.InteropServices.ImmutableCollectionsMarshal;
+using System.Runtime.InteropServices;
 using MySqlConnector;
 using PellaRix.Core.Data;
 using PellaRix.Core.Projects;
@@ -42,7 +42,7 @@ public static class DataRowReader
             .ExecuteReaderAsync(System.Data.CommandBehavior.SequentialAccess, cancellationToken)
             .ConfigureAwait(false);
 
-        ImmutableArray<int> keyIndexes = ImmutableCollectionsMarshal.AsImmutableArray(plan.KeyColumns.Select(IndexOf).ToArray());
+        ImmutableArray<int> keyIndexes = [.. plan.KeyColumns.Select(IndexOf)];
 
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
@@ -60,8 +60,8 @@ public static class DataRowReader
             }
 
             yield return new DataRow(
-                ImmutableCollectionsMarshal.AsImmutableArray(key.ToArray()),
-                ImmutableCollectionsMarshal.AsImmutableArray(values.ToArray()));
+                ImmutableCollectionsMarshal.AsImmutableArray(key),
+                ImmutableCollectionsMarshal.AsImmutableArray(values));
         }
     }
 

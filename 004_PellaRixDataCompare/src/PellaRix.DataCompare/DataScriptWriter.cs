@@ -53,7 +53,7 @@ public sealed class DataScriptWriter : IAsyncDisposable
     /// </summary>
     public async Task WriteHeaderAsync(string sourceDatabase, CancellationToken cancellationToken = default, ScriptHeaderContext? header = null)
     {
-        var context = (header ?? new ScriptHeaderContext("", "", "", "", "", "", "Dravonix MySQL Studio", "", "")) with
+        var context = (header ?? new ScriptHeaderContext()) with
         {
             SourceDatabase = string.IsNullOrEmpty(header?.SourceDatabase) ? sourceDatabase : header.SourceDatabase,
             TargetDatabase = string.IsNullOrEmpty(header?.TargetDatabase) ? _database : header.TargetDatabase,

@@ -21,7 +21,7 @@ public static class MergeJoinComparer
         ImmutableArray<string> columns, ImmutableArray<int> comparedColumns,
         string sourceTable, string targetTable, ImmutableArray<string> keyColumns,
         Func<RowDifference, DataRow?, DataRow?, Task>? onDifference = null,
-        int maxSamples = 1000,
+        int maxSamples = TableCompareResult.MaxSamples,
         DataTolerances? tolerances = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(source);

@@ -25,6 +25,5 @@ public sealed record ReadPlan(string Table, ImmutableArray<string> KeyColumns, I
     /// <summary>Obtiene los índices de las columnas que no son clave, cuyas diferencias cuentan.</summary>
     public ImmutableArray<int> NonKeyColumnIndexes => Enumerable.Range(0, Columns.Length)
         .Where(index => !KeyColumns.Contains(Columns[index], StringComparer.OrdinalIgnoreCase))
-        .ToArray()
         .ToImmutableArray();
 }
