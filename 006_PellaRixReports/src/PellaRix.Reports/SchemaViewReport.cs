@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 using PellaRix.Core.Catalog;
 using PellaRix.Core.Schema;
 
