@@ -38,8 +38,8 @@ public sealed class MultiTenantRunner
 
         await using var session = await _factory.OpenAsync(profile, null, cancellationToken).ConfigureAwait(false);
         await using var command = session.Connection.CreateCommand();
-        command.CommandText = "SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME LIKE @patron ORDER BY SCHEMA_NAME";
-        command.Parameters.AddWithValue("@patron", pattern);
+        command.CommandText = "SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME LIKE @pattern ORDER BY SCHEMA_NAME";
+        command.Parameters.AddWithValue("@pattern", pattern);
 
         var targets = ImmutableArray.CreateBuilder<TenantTarget>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
