@@ -1,6 +1,4 @@
 using PellaRix.Platform;
-using System;
-using System.IO;
 using System.Text;
 
 namespace PellaRix.Automation;
@@ -45,7 +43,7 @@ public static class CommandLinePassword
         ArgumentNullException.ThrowIfNull(protector);
         if (string.IsNullOrEmpty(value))
             return value;
-        if (value![0] != EncryptedPrefix)
+        if (value[0] != EncryptedPrefix)
             return value; // texto plano: contraseña sin cifrar
         string body = value.Substring(1);
         if (body.Length == 0)
@@ -58,7 +56,7 @@ public static class CommandLinePassword
     }
 
     public static bool IsEncrypted(string? value)
-        => !string.IsNullOrEmpty(value) && value![0] == EncryptedPrefix;
+        => !string.IsNullOrEmpty(value) && value[0] == EncryptedPrefix;
 
     /// <summary>Elige el protector adecuado para la plataforma y el directorio de datos.</summary>
     /// <remarks>

@@ -21,7 +21,7 @@ namespace PellaRix.Automation;
 public sealed partial class ProjectExecutor
 {
     /// <summary>Profundidad máxima de proyectos encadenados.</summary>
-    public const int MaxChainDepth = 10;
+    public const int MaxChainDepth = ProjectEventList.MaxChainDepth;
 
     private readonly IProjectRepository _projects;
     private readonly IConnectionRepository _connections;
@@ -540,9 +540,9 @@ public sealed partial class ProjectExecutor
         }
 
         var database = string.IsNullOrWhiteSpace(endpoint.Database) ? profile.Database : endpoint.Database;
-        if (connectionOverride?.Database is { Length: > 0 } alwaysSame)
+        if (connectionOverride?.Database is { Length: > 0 } overriddenDatabase)
         {
-            database = alwaysSame;
+            database = overriddenDatabase;
         }
 
         var session = await _factory.OpenAsync(profile, database, cancellationToken).ConfigureAwait(false);
@@ -591,7 +591,7 @@ public sealed partial class ProjectExecutor
         return kind switch
         {
             OutputKind.Report => stem + ".html",
-            OutputKind.Snapshot => stem + ".snapshot.json",
+            OutputKind.Snapshot => stem + SchemaSnapshot.FileExtension,
             _ => stem + ".sql"
         };
     }
