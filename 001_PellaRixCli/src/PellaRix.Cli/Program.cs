@@ -1,5 +1,4 @@
 using System.CommandLine;
-using PellaRix.Core.Projects;
 
 namespace PellaRix.Cli;
 

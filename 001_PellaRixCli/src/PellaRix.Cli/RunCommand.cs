@@ -1,6 +1,5 @@
 using System.CommandLine;
 using PellaRix.Automation;
-using PellaRix.Core.Connections;
 using PellaRix.Core.Projects;
 
 namespace PellaRix.Cli;
@@ -29,7 +28,7 @@ internal static class RunCommand
         new("--log") { Description = "Escribe el log de la ejecución en la carpeta de registros aunque el proyecto no lo tenga configurado." };
 
     private static readonly Option<bool> s_quiet =
-        new("--quiet" ) { Description = "Sin interfaz ni detalle de progreso; solo el resultado. Termina al finalizar el proyecto y sus eventos." };
+        new("--quiet") { Description = "Sin interfaz ni detalle de progreso; solo el resultado. Termina al finalizar el proyecto y sus eventos." };
 
     private static readonly Option<bool> s_deploy =
         new("--deploy") { Description = "Al terminar la comparación, genera el script y lo aplica. Exige --yes. Si el proyecto tiene eventos configurados, los eventos tienen prioridad y esta opción se ignora con aviso." };
@@ -235,7 +234,7 @@ internal static class RunCommand
         CliServices services,
         string requested)
     {
-        if (requested.EndsWith(".omsproj", StringComparison.OrdinalIgnoreCase))
+        if (requested.EndsWith(OmsProject.FileExtension, StringComparison.OrdinalIgnoreCase))
         {
             var fullPath = Path.GetFullPath(requested);
             if (!File.Exists(fullPath))
@@ -272,7 +271,7 @@ internal static class RunCommand
         Deploy: parseResult.GetValue(s_deploy),
         Confirmed: parseResult.GetValue(s_yes),
         AllowProduction: parseResult.GetValue(s_allowProduction),
-        true,
+        FromCommandLine: true,
         Platform: default,
         Source: new ConnectionOverride(
             parseResult.GetValue(s_sourceServer),
