@@ -162,6 +162,7 @@ public sealed record DataCompareOptions
         }
 
         errors.AddRange(Tolerances.Validate());
+        errors.AddRange(Export.Validate());
 
         if (!Tables.IsDefaultOrEmpty)
         {

@@ -47,4 +47,10 @@ public sealed record FilterRule(DatabaseObjectKind? Kind, string Pattern, Filter
         sb.Append('$');
         return new Regex(sb.ToString(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
     }
+
+    /// <summary>Dos reglas son iguales por su tipo, patrón y acción; el patrón ya compilado no cuenta.</summary>
+    public bool Equals(FilterRule? other) =>
+        other is not null && Kind == other.Kind && Pattern == other.Pattern && Action == other.Action;
+
+    public override int GetHashCode() => HashCode.Combine(Kind, Pattern, Action);
 }

@@ -209,6 +209,8 @@ public sealed record OmsProject
         Name = newName,
         Kind = newKind ?? Kind,
         LastRunUtc = null,
+        LastRunOutcome = string.Empty,
+        History = ProjectRunHistory.Empty,
         Unattended = UnattendedPermission.None,
         IncludeInBatch = false,
     };

@@ -19,6 +19,7 @@ public sealed class OptionProfileTests
         OptionProfile broken = new("   ", SchemaCompareOptions.Default, new DataCompareOptions
         {
             Tolerances = new DataTolerances { FloatEpsilon = -1 },
+            Export = new DataExportOptions { ColumnDelimiter = "" },
         });
 
         IReadOnlyList<string> problems = broken.Validate();
@@ -27,5 +28,7 @@ public sealed class OptionProfileTests
             problem => problem.Contains("nombre", StringComparison.OrdinalIgnoreCase));
         Assert.Contains(problems,
             problem => problem.Contains("tolerancia", StringComparison.OrdinalIgnoreCase));
+        Assert.Contains(problems,
+            problem => problem.Contains("separador de columnas", StringComparison.OrdinalIgnoreCase));
     }
 }
