@@ -7,7 +7,9 @@ namespace PellaRix.Core.Projects;
 /// Qué diferencias entre dos orígenes de datos cuentan como ninguna y cuáles como una discrepancia real.
 ///
 /// Las mismas reglas se aplican en memoria, sobre los valores ya leídos, y en el SQL que se genera mediante
-/// <see cref="SqlExpression"/>, con el mismo criterio y la cultura invariante a ambos lados.
+/// <see cref="SqlExpression"/>, con el mismo criterio y la cultura invariante a ambos lados. La tolerancia de coma
+/// flotante es la excepción: el SQL redondea cada valor, y dos valores que redondean igual están dentro del epsilon, pero
+/// dos que no, también pueden estarlo; esa diferencia solo la decide la comparación en memoria.
 ///
 /// El valor por omisión es <see cref="Exact"/>, que no aplica ninguna regla.
 /// </summary>
@@ -102,7 +104,7 @@ public sealed record DataTolerances
         if (FloatEpsilon <= 0)
             return source.Equals(target);
 
-        return Math.Abs(source - target) <= FloatEpsilon;
+        return source.Equals(target) || Math.Abs(source - target) <= FloatEpsilon;
     }
 
     public DateTime NormalizeMoment(DateTime value) =>
@@ -157,7 +159,8 @@ public sealed record DataTolerances
         IgnoreFractionalSeconds ? $"DATE_FORMAT({quotedColumn}, '%Y-%m-%d %H:%i:%s')" : quotedColumn;
 
     /// <summary>
-    /// Redondea a los decimales que corresponden al epsilon. Sin epsilon válido, la columna tal cual.
+    /// Redondea a los decimales que corresponden al epsilon. Sin epsilon válido, la columna tal cual. Un mismo redondeo
+    /// garantiza la igualdad de <see cref="FloatsEqual"/>; uno distinto no garantiza la diferencia.
     /// </summary>
     private string FloatExpression(string quotedColumn)
     {

@@ -30,12 +30,16 @@ public static class NameMatcher
 
         var targetList = targets.ToList();
         var candidates = new List<NameMatch>();
+        var usedTargets = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var source in sources)
         {
-            // Un origen con un destino del mismo nombre no necesita emparejamiento.
+            // Un origen con un destino del mismo nombre no necesita emparejamiento, y ese destino ya no queda libre.
             if (targetList.Contains(source, StringComparer.Ordinal))
+            {
+                usedTargets.Add(source);
                 continue;
+            }
 
             foreach (var target in targetList)
             {
@@ -48,7 +52,6 @@ public static class NameMatcher
         // De mayor a menor puntuación; a igual puntuación, por nombre de origen.
         var builder = ImmutableArray.CreateBuilder<NameMatch>();
         var usedSources = new HashSet<string>(StringComparer.Ordinal);
-        var usedTargets = new HashSet<string>(StringComparer.Ordinal);
 
         foreach (var match in candidates.OrderByDescending(match => match.Score)
                                         .ThenBy(match => match.Source, StringComparer.Ordinal))

@@ -30,7 +30,7 @@ public sealed record AccountName(string User, string Host = "%")
     {
         var text = value.Trim();
         if (text.Length >= 2 && ((text[0] == '\'' && text[^1] == '\'') || (text[0] == '`' && text[^1] == '`') || (text[0] == '"' && text[^1] == '"')))
-            text = text[1..^1].Replace("''", "'", StringComparison.Ordinal);
+            text = text[1..^1].Replace(new string(text[0], 2), text[..1], StringComparison.Ordinal);
         return text;
     }
 }
