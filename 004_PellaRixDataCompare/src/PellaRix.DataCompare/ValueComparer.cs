@@ -138,6 +138,7 @@ public static class ValueComparer
     {
         null or DBNull => string.Empty,
         string text => text,
+        char[] chars => new string(chars),
         bool boolean => boolean ? "1" : "0",
         DateTime moment => moment.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture),
         TimeSpan span => span.ToString("c", CultureInfo.InvariantCulture),
@@ -233,7 +234,7 @@ public static class ValueComparer
             case double real when real is >= -7.9e28 and <= 7.9e28:
                 number = (decimal)real;
                 return true;
-            case float single:
+            case float single when single is >= -7.9e28f and <= 7.9e28f:
                 number = (decimal)single;
                 return true;
             default:

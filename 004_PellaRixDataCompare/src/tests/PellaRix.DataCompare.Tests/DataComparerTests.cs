@@ -15,6 +15,8 @@ public sealed class DataComparerTests
         "CREATE TABLE clientes (id INT PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), actualizado DATETIME)",
         "CREATE TABLE clientes_texto (id VARCHAR(10) PRIMARY KEY, nombre VARCHAR(20), saldo DECIMAL(10,2), actualizado DATETIME)",
         "CREATE TABLE sin_llave (a INT, b INT)",
+        "CREATE TABLE medidas (valor FLOAT PRIMARY KEY)",
+        "INSERT INTO medidas VALUES (5), (1e30)",
     ];
 
     private static string[] Rows(string table, IEnumerable<int> ids, Func<int, string> name) =>
