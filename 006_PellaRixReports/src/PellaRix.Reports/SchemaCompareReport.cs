@@ -57,7 +57,7 @@ public static class SchemaCompareReport
         await WriteSummaryAsync(diff, writer, cancellationToken).ConfigureAwait(false);
         await WriteWarningsAsync(diff, writer, cancellationToken).ConfigureAwait(false);
 
-        if (options.Detail >= ReportDetail.ListWithDetail)
+        if (options.Detail >= ReportDetail.List)
         {
             await WriteObjectsAsync(diff, writer, options, cancellationToken).ConfigureAwait(false);
         }
@@ -231,7 +231,7 @@ public static class SchemaCompareReport
                     <tr class="{HtmlReport.StateClass(item.State)}">
                       <td class="estado">{HtmlReport.Escape(DiffStateNames.Display(item.State))}</td>
                       <td class="mono">{HtmlReport.Escape(item.Name)}</td>
-                      <td>{HtmlReport.Escape(item.Summary)}
+                      <td>{(options.Detail >= ReportDetail.ListWithDetail ? HtmlReport.Escape(item.Summary) : string.Empty)}
                     """.ReplaceLineEndings("\n").AsMemory(), cancellationToken).ConfigureAwait(false);
 
                 // Las diferencias van debajo del resumen: rotuladas, de la que

@@ -62,12 +62,15 @@ public sealed class ReportTests
         ]);
 
         string summary = await Write(w => SchemaCompareReport.WriteAsync(diff, w, new ReportOptions(Detail: ReportDetail.Summary)));
+        string list = await Write(w => SchemaCompareReport.WriteAsync(diff, w, new ReportOptions(Detail: ReportDetail.List)));
         string full = await Write(w => SchemaCompareReport.WriteAsync(diff, w, new ReportOptions(Detail: ReportDetail.Full)));
 
         Assert.Contains("Motores distintos", summary);
         Assert.Contains("1 objeto(s) con cambios que pueden perder datos", summary);
         Assert.Contains("1 objeto(s) no compatibles", summary);
         Assert.DoesNotContain("<h2>Objetos</h2>", summary);
+        Assert.Contains("<td class=\"mono\">clientes</td>", list);
+        Assert.DoesNotContain("Columna «baja» solo está en el destino", list);
         Assert.Contains("<h2>Objetos</h2>", full);
         Assert.Contains("Columna «baja» solo está en el destino <strong>(puede perder datos)</strong>", full);
         Assert.Contains("Definiciones de clientes", full);
