@@ -57,13 +57,18 @@ public class MySqlDialect : IScriptDialect
         if (column.IsGenerated)
         {
             sql.Append(" GENERATED ALWAYS AS (").Append(column.GenerationExpression).Append(") ").Append(GeneratedKeyword(column.Generated));
+            // MariaDB no admite NOT NULL en una columna generada, y la lee siempre como nullable.
+            if (!column.IsNullable && Server.Engine != EngineKind.MariaDb)
+            {
+                sql.Append(" NOT NULL");
+            }
         }
         else
         {
             sql.Append(column.IsNullable ? " NULL" : " NOT NULL");
             if (column.Default is { } value)
             {
-                sql.Append(" DEFAULT ").Append(DefaultExpression(value, column.Extra));
+                sql.Append(" DEFAULT ").Append(DefaultExpression(value, column.Extra, column.DataType));
             }
         }
 
@@ -452,14 +457,15 @@ public class MySqlDialect : IScriptDialect
         sql.Append(')');
     }
 
-    private static string DefaultExpression(string value, string extra)
+    private static string DefaultExpression(string value, string extra, string dataType)
     {
         var text = value.Trim();
         var isExpression = text.Length == 0 ? false
             : text.StartsWith('\'') || text.StartsWith('(') || text.Contains('(')
               || string.Equals(text, "NULL", StringComparison.OrdinalIgnoreCase)
               || text.StartsWith("CURRENT_TIMESTAMP", StringComparison.OrdinalIgnoreCase)
-              || double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+              // Un número en una columna de texto es el texto mismo: MySQL da '007' sin comillas.
+              || SqlValueKinds.FromDataType(dataType) != SqlValueKind.Text && double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out _)
               || text.StartsWith("b'", StringComparison.OrdinalIgnoreCase) || text.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
         if (!isExpression)
         {

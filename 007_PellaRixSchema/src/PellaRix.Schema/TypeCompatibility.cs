@@ -18,12 +18,12 @@ public static partial class TypeCompatibility
     ///
     /// Reglas:
     ///  - Mismo tipo base con menor longitud/precisión, escala o dígitos enteros -> SÍ.
-    ///  - Mismo tipo base pasando de unsigned a signed -> SÍ.
-    ///  - Enteros más pequeños a enteros más grandes -> NO (cabe siempre).
+    ///  - Mismo tipo base pasando de unsigned a signed o de signed a unsigned -> SÍ.
+    ///  - Enteros más pequeños a enteros más grandes -> NO (cabe siempre), salvo de signed a unsigned.
     ///  - Dentro de la familia de texto (char, varchar, tinytext ... longtext) hacia uno mayor -> NO;
     ///    hacia uno menor -> SÍ.
     ///  - Igual dentro de la familia binaria (binary, varbinary, tinyblob ... longblob).
-    ///  - Entero a decimal/numeric/double -> NO.
+    ///  - Entero a decimal/numeric con dígitos enteros para su mayor valor, o hasta int a double -> NO.
     ///  - date a datetime/timestamp -> NO.
     ///  - Entre tipos base distintos, con menor longitud declarada (char(100) a varchar(10)) -> SÍ.
     ///  - Cualquier otro cambio de tipo base -> SÍ (mejor seguro que redondear).
@@ -48,7 +48,9 @@ public static partial class TypeCompatibility
 
         // Tipos base distintos: lo seguro es considerar que se va a perder algo excepto en
         // casos muy concretos (entero pequeño -> grande) y ensanchamientos dentro de una familia.
-        return !IsSafeWidening(targetBase, sourceBase) || DeclaredLength(sourceNormalized) < DeclaredLength(targetNormalized);
+        return !IsSafeWidening(targetBase, sourceBase) || DeclaredLength(sourceNormalized) < DeclaredLength(targetNormalized)
+            || sourceNormalized.Contains("unsigned", StringComparison.Ordinal) && !targetNormalized.Contains("unsigned", StringComparison.Ordinal)
+            || sourceBase is "decimal" or "numeric" && DeclaredLength(sourceNormalized) - (DeclaredScale(sourceNormalized) ?? 0) < IntegerDigits(targetBase);
     }
 
     /// <summary>
@@ -98,7 +100,7 @@ public static partial class TypeCompatibility
 
         bool oldUnsigned = oldType.Contains("unsigned", StringComparison.Ordinal);
         bool newUnsigned = newType.Contains("unsigned", StringComparison.Ordinal);
-        return oldUnsigned && !newUnsigned;
+        return oldUnsigned != newUnsigned;
     }
 
     private static bool IsSafeWidening(string fromBase, string toBase)
@@ -116,8 +118,9 @@ public static partial class TypeCompatibility
         int toBlob = BlobRank(toBase);
         if (fromBlob > 0 && toBlob > 0) return toBlob >= fromBlob;
 
-        // integer -> numérico con precisión suficiente
-        if (fromRank > 0 && toBase is "decimal" or "numeric" or "double") return true;
+        // integer -> numérico con precisión suficiente: los dígitos de DECIMAL los mira IsNarrowing; DOUBLE guarda 15.
+        if (fromRank > 0 && toBase is "decimal" or "numeric") return true;
+        if (fromRank is > 0 and < 5 && toBase == "double") return true;
         // date -> datetime/timestamp
         if (fromBase == "date" && toBase is "datetime" or "timestamp") return true;
 
@@ -133,6 +136,9 @@ public static partial class TypeCompatibility
         "bigint" => 5,
         _ => 0
     };
+
+    /// <summary>Dígitos del mayor valor sin signo de cada entero; 0 si no es entero.</summary>
+    private static int IntegerDigits(string type) => IntegerRank(type) switch { 1 => 3, 2 => 5, 3 => 8, 4 => 10, 5 => 20, _ => 0 };
 
     private static int TextRank(string type) => type switch
     {

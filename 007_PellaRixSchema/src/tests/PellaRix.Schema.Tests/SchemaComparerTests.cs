@@ -95,7 +95,8 @@ public sealed class SchemaComparerTests
     [Theory]
     [InlineData("decimal(10,2)", "decimal(10,4)")]
     [InlineData("char(100)", "varchar(10)")]
-    public void Fewer_integer_digits_or_a_shorter_length_of_another_type_is_destructive(string targetType, string sourceType)
+    [InlineData("int", "int unsigned")]
+    public void Fewer_integer_digits_a_shorter_length_of_another_type_or_a_lost_sign_is_destructive(string targetType, string sourceType)
     {
         var diff = new SchemaComparer().Compare(Model("a", MariaDb, Table("t", Column("c", 2, sourceType))), Model("a", MariaDb, Table("t", Column("c", 2, targetType))));
 
