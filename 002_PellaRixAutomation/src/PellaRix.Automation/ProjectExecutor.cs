@@ -545,7 +545,17 @@ public sealed partial class ProjectExecutor
             database = overriddenDatabase;
         }
 
-        var session = await _factory.OpenAsync(profile, database, cancellationToken).ConfigureAwait(false);
+        DatabaseSession session;
+        try
+        {
+            session = await _factory.OpenAsync(profile, database, cancellationToken).ConfigureAwait(false);
+        }
+        catch when (temporaryKey.Length > 0)
+        {
+            _secrets.Delete(temporaryKey);
+            throw;
+        }
+
         try
         {
             var schema = await _schemaReader.ReadAsync(session, database, project.LoadFilter, new Progress<string>(Report), project.SchemaOptions.IgnoreGrants ? null : new GrantReadScope(project.SchemaOptions.CompareAllAccounts), cancellationToken).ConfigureAwait(false);

@@ -139,11 +139,13 @@ public sealed class CliTests
 
         var run = await home.RunAsync($"run {template} {Side("source", source, TestServerSetting("PASSWORD"))} {Side("target", target, encrypted)}");
         var wrongKey = await home.RunAsync($"run {template} {Side("source", source, "!AAAA")} {Side("target", target, "x")}");
+        var wrongLogin = await home.RunAsync($"run {template} {Side("source", source, "no-es-esta")} {Side("target", target, "x")}");
 
         Assert.StartsWith("!", encrypted);
         Assert.Equal((1, "1 objeto(s) con diferencias."), (run.Code, run.Out.Trim()));
         Assert.Equal(2, wrongKey.Code);
         Assert.Contains("encrypt-password", wrongKey.Out);
+        Assert.NotEqual(0, wrongLogin.Code);
         Assert.DoesNotContain("plantilla-", File.ReadAllText(Path.Combine(home.DataFolder, "secretos.json")));
     }
 
