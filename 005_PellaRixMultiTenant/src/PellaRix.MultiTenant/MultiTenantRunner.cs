@@ -80,6 +80,10 @@ public sealed class MultiTenantRunner
             await using var session = await _factory.OpenAsync(masterConnection, masterDatabase, cancellationToken).ConfigureAwait(false);
             master = await _reader.ReadAsync(session, masterDatabase, cancellationToken: cancellationToken).ConfigureAwait(false);
         }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
             var failure = ConnectionDiagnostics.Describe(exception, masterConnection, TimeSpan.Zero);

@@ -57,7 +57,7 @@ public sealed class MultiTenantRunnerTests
     }
 
     [Fact]
-    public async Task An_unreadable_master_fails_every_tenant_with_the_reason()
+    public async Task An_unreadable_master_fails_every_tenant_with_the_reason_but_a_cancellation_reaches_the_caller()
     {
         await using var server = new TestServer();
         var tenant = await server.CreateDatabaseAsync("cliente", Master);
@@ -70,6 +70,8 @@ public sealed class MultiTenantRunnerTests
             Assert.Equal(TenantState.Failed, item.State);
             Assert.StartsWith("No se pudo leer la base maestra: La base de datos no existe", item.Error);
         });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Runner(server).RunAsync(server.Profile, tenant,
+            [new TenantTarget(server.Profile.Id, tenant)], cancellationToken: new CancellationToken(canceled: true)));
     }
 
     private sealed class SynchronousProgress(List<MultiTenantProgress> seen) : IProgress<MultiTenantProgress>
